@@ -1,0 +1,20 @@
+namespace Valvatra.Pos.Agent.Capabilities.PaymentTerminal;
+
+/// <summary>
+/// Resultado de un flujo con tarjeta (cobro, anulación, liquidación).
+/// </summary>
+public enum CardOutcome
+{
+    /// <summary>
+    /// Unlike NotSent, the other outcomes may follow a request that did reach the terminal.
+    /// </summary>
+    Approved,
+    Declined,
+    Timeout,
+    Error,
+    Canceled,
+    /// <summary>
+    /// El pedido no llegó a enviarse al terminal.
+    /// </summary>
+    NotSent,
+}

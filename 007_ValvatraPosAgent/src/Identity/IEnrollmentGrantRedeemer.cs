@@ -1,0 +1,17 @@
+namespace Valvatra.Pos.Agent.Identity;
+
+/// <summary>Canjea un permiso de enrolamiento ante el servidor.</summary>
+public interface IEnrollmentGrantRedeemer
+{
+    Task<RedeemResult> RedeemAsync(string grant, CancellationToken cancellationToken = default);
+}
+
+/// <summary>
+/// Unavailable is kept apart from Failed, matching the enrollment outcomes.
+/// </summary>
+public enum RedeemOutcome
+{
+    Ok,
+    Failed,
+    Unavailable
+}
