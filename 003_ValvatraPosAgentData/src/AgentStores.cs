@@ -5,13 +5,14 @@ public enum AgentLifecycleState
 {
     Enrolled = 0,
     Quarantined = 1,
+    Unpaired = 2,
 }
 
 /// <summary>Persiste la identidad de la estación y su credencial.</summary>
 public interface IAgentIdentityStore
 {
     bool IsEnrolled { get; }
-    AgentIdentity GetIdentity();
+    AgentIdentity? GetIdentity();
     string? GetCredentialSecret();
     void Save(AgentIdentity identity, string credentialSecret);
     void Clear();

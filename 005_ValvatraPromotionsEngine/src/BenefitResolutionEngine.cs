@@ -435,6 +435,7 @@ public class BenefitResolutionEngine
             {
                 CouponCode = redeemedCoupon.CouponCode,
                 PromotionId = redeemedCoupon.PromotionId,
+                PromotionName = redeemedPromos.FirstOrDefault(p => p.PromotionId == redeemedCoupon.PromotionId)?.PromotionName,
                 Applied = applied is not null,
                 DiscountAmount = applied?.TotalDiscount ?? 0m,
             });

@@ -142,9 +142,11 @@ public class CouponBenefitDetailDto
 
 public class RedeemedCouponResultDto
 {
+    public string CouponCode { get; set; } = string.Empty;
     public int PromotionId { get; set; }
     public string? PromotionName { get; set; }
-    public bool WasApplied { get; set; }
+    public bool Applied { get; set; }
+    public decimal DiscountAmount { get; set; }
 }
 
 public class AccumulationProgressDto
@@ -215,4 +217,69 @@ public class PaymentMethodDiscountDto
     /// Null when no promotion applies for this method.
     /// </summary>
     public string? AppliedPromotionName { get; set; }
+}
+
+public class BasePriceDto
+{
+    public int ProductId { get; set; }
+    public string ProductCode { get; set; } = string.Empty;
+    public string ProductName { get; set; } = string.Empty;
+    public decimal BasePrice { get; set; }
+    public string PriceSource { get; set; } = string.Empty;
+    public int? PriceListId { get; set; }
+    public string? PriceListName { get; set; }
+}
+
+public class NearMissHintDto
+{
+    public int PromotionId { get; set; }
+    public string PromotionCode { get; set; } = string.Empty;
+    public string PromotionName { get; set; } = string.Empty;
+    public string PromotionType { get; set; } = string.Empty;
+    public string Message { get; set; } = string.Empty;
+    public List<ProductRefDto>? MissingProducts { get; set; }
+    public decimal? MissingQuantity { get; set; }
+    public decimal? MissingAmount { get; set; }
+    public decimal? PotentialSaving { get; set; }
+    public decimal Effort { get; set; }
+    public string? ComboBarcode { get; set; }
+    public string? ComboDisplayName { get; set; }
+}
+
+public class ProductRefDto
+{
+    public int ProductId { get; set; }
+    public string ProductCode { get; set; } = string.Empty;
+    public string ProductName { get; set; } = string.Empty;
+}
+
+public class RewardLineDto
+{
+    public int PromotionId { get; set; }
+    public string PromotionName { get; set; } = string.Empty;
+    public int ProductId { get; set; }
+    public string ProductCode { get; set; } = string.Empty;
+    public string ProductName { get; set; } = string.Empty;
+    public decimal Quantity { get; set; }
+    public decimal UnitPrice { get; set; }
+    public decimal DiscountPercent { get; set; }
+    public decimal FinalPrice { get; set; }
+    public string ChoiceMode { get; set; } = string.Empty;
+}
+
+public class MatchedCustomerSegmentDto
+{
+    public int CustomerSegmentId { get; set; }
+    public string Code { get; set; } = string.Empty;
+    public string Name { get; set; } = string.Empty;
+}
+
+public class LinePromotionContributionDto
+{
+    public int PromotionId { get; set; }
+    public string PromotionName { get; set; } = string.Empty;
+    public string PromotionType { get; set; } = string.Empty;
+    public decimal DiscountAmount { get; set; }
+    public decimal DiscountPct { get; set; }
+    public string Description { get; set; } = string.Empty;
 }
