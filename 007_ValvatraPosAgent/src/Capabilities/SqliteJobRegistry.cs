@@ -627,19 +627,19 @@ public sealed class SqliteJobRegistry : IJobRegistry
                 JobId: reader.GetString(0),
                 Mid: reader.IsDBNull(1) ? null : reader.GetString(1),
                 Tid: reader.IsDBNull(2) ? null : reader.GetString(2),
-                Total: total,
+                Amount: total,
                 ReferenceNumber: reference,
                 AuthorizationCode: authorizationCode,
                 CardBrandName: cardBrandName,
                 CardMaskedPan: cardMaskedPan,
                 CreatedAtUtc: createdAt,
-                IsCharging: isCharging,
-                IsAcknowledged: isAcknowledged,
-                IsOrphanNeedsVoid: isOrphanNeedsVoid,
+                Ambiguous: isCharging,
+                Acknowledged: isAcknowledged,
+                NeedsManualVoid: isOrphanNeedsVoid,
                 Lote: lote,
-                BatchNumber: batchNumber,
-                IsFailedCharge: isFailedCharge,
-                MessageResponseCode: messageResponseCode));
+                TerminalBatchNumber: batchNumber,
+                Uncertain: isFailedCharge,
+                ResponseCode: messageResponseCode));
         }
 
         return rows;

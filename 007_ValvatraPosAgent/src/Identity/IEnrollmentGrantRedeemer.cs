@@ -5,13 +5,3 @@ public interface IEnrollmentGrantRedeemer
 {
     Task<RedeemResult> RedeemAsync(string grant, CancellationToken cancellationToken = default);
 }
-
-/// <summary>
-/// Unavailable is kept apart from Failed, matching the enrollment outcomes.
-/// </summary>
-public enum RedeemOutcome
-{
-    Ok,
-    Failed,
-    Unavailable
-}

@@ -1,6 +1,5 @@
 using System.Text.Json;
 using Valvatra.Pos.Agent.Capabilities.OfflineSync;
-using Valvatra.Pos.Agent.Configuration;
 using Valvatra.Pos.Agent.Data;
 
 namespace Valvatra.Pos.Agent.Capabilities.Customer;
@@ -95,7 +94,7 @@ public sealed class CustomerCapability : IPosCapabilityModule
             throw new CapabilityException(
                 "customer.invalid_request",
                 "Consulta de contacto pendiente inválida (falta el cliente).",
-                retry: false);
+                retryable: false);
         }
 
         // The most recent pending operation may be a create or a contact update. Any operation
@@ -151,7 +150,7 @@ public sealed class CustomerCapability : IPosCapabilityModule
         if (!_identity.IsEnrolled)
         {
             throw new CapabilityException(
-                "customer.not_enrolled", "El agente no está enrolado.", retry: false);
+                "customer.not_enrolled", "El agente no está enrolado.", retryable: false);
         }
 
         CreateCustomerCommand? request = await context.ReadBodyAsync<CreateCustomerCommand>(cancellationToken);
@@ -165,7 +164,7 @@ public sealed class CustomerCapability : IPosCapabilityModule
             throw new CapabilityException(
                 "customer.invalid_request",
                 "Alta de cliente inválida (falta razón social, tipo de identificación o número).",
-                retry: false);
+                retryable: false);
         }
 
         // A generated reference is new on every call, so retries that omit clientReference are not
@@ -228,7 +227,7 @@ public sealed class CustomerCapability : IPosCapabilityModule
         if (!_identity.IsEnrolled)
         {
             throw new CapabilityException(
-                "customer.not_enrolled", "El agente no está enrolado.", retry: false);
+                "customer.not_enrolled", "El agente no está enrolado.", retryable: false);
         }
 
         UpdateCustomerContactCommand? request =
@@ -238,7 +237,7 @@ public sealed class CustomerCapability : IPosCapabilityModule
             throw new CapabilityException(
                 "customer.invalid_request",
                 "Edición de contacto inválida (falta el cliente).",
-                retry: false);
+                retryable: false);
         }
 
         string clientReference = string.IsNullOrWhiteSpace(request.ClientReference)
@@ -259,7 +258,7 @@ public sealed class CustomerCapability : IPosCapabilityModule
                 throw new CapabilityException(
                     "customer.unknown_customer",
                     "El cliente provisional ya no está pendiente: no se puede corregir su contacto.",
-                    retry: false);
+                    retryable: false);
             }
 
             string amendedPayload = AmendContact(pendingCreate.PayloadJson, request);
@@ -299,7 +298,7 @@ public sealed class CustomerCapability : IPosCapabilityModule
         // correction has phone C and no email. The result is phone C, email B.
         CreateCustomerCommand create = JsonSerializer.Deserialize<CreateCustomerCommand>(createPayloadJson)
             ?? throw new CapabilityException(
-                "customer.invalid_request", "El alta pendiente no se pudo leer.", retry: false);
+                "customer.invalid_request", "El alta pendiente no se pudo leer.", retryable: false);
 
         CreateCustomerCommand amended = create with
         {
@@ -319,7 +318,7 @@ public sealed class CustomerCapability : IPosCapabilityModule
         if (!_identity.IsEnrolled)
         {
             throw new CapabilityException(
-                "customer.not_enrolled", "El agente no está enrolado.", retry: false);
+                "customer.not_enrolled", "El agente no está enrolado.", retryable: false);
         }
 
         await _drain.DrainPendingAsync(cancellationToken);

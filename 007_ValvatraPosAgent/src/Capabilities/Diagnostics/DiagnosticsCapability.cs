@@ -66,7 +66,7 @@ public sealed class DiagnosticsCapability : IPosCapabilityModule
     public CapabilityKind Kind => CapabilityKind.Query;
 
     public CapabilityDescriptor Describe() => new(Name, SupportedVersions,
-        Stability: "query",
+        Kind: "query",
         Status: "ready",
         RequiresSession: ["pairing"]);
 
@@ -100,7 +100,7 @@ public sealed class DiagnosticsCapability : IPosCapabilityModule
             throw new CapabilityException(
                 "diagnostics.invalid_request",
                 "Emisor inválido: use 'agent' o 'web'.",
-                recoverable: false,
+                retryable: false,
                 detail: null);
         }
 
@@ -183,7 +183,7 @@ public sealed class DiagnosticsCapability : IPosCapabilityModule
             throw new CapabilityException(
                 "diagnostics.invalid_request",
                 "Sin entradas de log para custodiar.",
-                recoverable: false,
+                retryable: false,
                 detail: null);
         }
 
@@ -194,7 +194,7 @@ public sealed class DiagnosticsCapability : IPosCapabilityModule
             throw new CapabilityException(
                 "diagnostics.invalid_request",
                 $"Máximo {MaxIngestBatch} entradas por lote.",
-                recoverable: false,
+                retryable: false,
                 detail: null);
         }
 

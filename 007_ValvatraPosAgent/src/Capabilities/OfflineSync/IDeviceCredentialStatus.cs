@@ -16,3 +16,11 @@ public interface IDeviceCredentialStatus
 
     void MarkUnknown();
 }
+
+/// <summary>Unknown is 0: the state a new status starts in.</summary>
+public enum DeviceCredentialAuthState
+{
+    Unknown = 0,
+    Ok = 1,
+    Rejected = 2,
+}

@@ -63,8 +63,8 @@ public sealed class OfflineSyncCapability : IPosCapabilityModule
             "query",
             status,
             new[] { "pairing" },
-            Notes: null,
-            RouteBase: null);
+            StatusReason: null,
+            Limits: null);
     }
 
     public Task<CapabilityHealth> HealthAsync(CancellationToken cancellationToken) =>
@@ -132,7 +132,7 @@ public sealed class OfflineSyncCapability : IPosCapabilityModule
         var job = await _jobs.CreateAsync(CapabilityName, "sync", context.IdempotencyKey, null, null, null, cancellationToken);
         // When the key matches an existing job in any non-queued state, this returns that job
         // without enqueueing it again. Enqueueing it a second time would run the same job twice.
-        if (job.State is CapabilityJobState.Queued)
+        if (job.State is JobState.Pending)
         {
             _executor.EnqueueSync(job.JobId);
         }

@@ -196,8 +196,8 @@ public sealed class PaymentJobExecutor : BackgroundService, IPaymentJobExecutor
                 var error = new CapabilityError(
                     PaymentTerminalErrors.FromResult(result),
                     result.ResponseMessage,
-                    Retriable: result.Outcome is CardOutcome.Timeout or CardOutcome.OriginalTransactionNotFound or CardOutcome.NotSent,
-                    Data: null);
+                    Retryable: result.Outcome is CardOutcome.Timeout or CardOutcome.OriginalTransactionNotFound or CardOutcome.NotSent,
+                    Details: null);
                 // From here on CancellationToken.None is used so that, once the terminal has
                 // answered, the result and the event are written even during shutdown.
                 await _jobs.UpdateAsync(work.JobId, JobState.Failed, result, error, CancellationToken.None);
@@ -221,7 +221,7 @@ public sealed class PaymentJobExecutor : BackgroundService, IPaymentJobExecutor
         catch (CapabilityException ex)
         {
             _logger.LogWarning("[payment-terminal] cobro {JobId} rechazado por el adapter: {Code}", work.JobId, ex.Code);
-            var error = new CapabilityError(ex.Code, ex.Message, ex.Retriable, null);
+            var error = new CapabilityError(ex.Code, ex.Message, ex.Retryable, null);
             // A CapabilityException is a typed refusal from the adapter, taken as a clean failure
             // with no compensation.
             await _jobs.UpdateAsync(work.JobId, JobState.Failed, null, error, CancellationToken.None);
@@ -230,7 +230,7 @@ public sealed class PaymentJobExecutor : BackgroundService, IPaymentJobExecutor
         catch (Exception ex)
         {
             _logger.LogError(ex, "[payment-terminal] cobro {JobId} falló", work.JobId);
-            var error = new CapabilityError("payment-terminal.process_error", "Error procesando el cobro.", Retriable: true, null);
+            var error = new CapabilityError("payment-terminal.process_error", "Error procesando el cobro.", Retryable: true, null);
             // Any other exception is recorded as retriable, and the charge is treated as uncertain
             // and compensated below.
             await _jobs.UpdateAsync(work.JobId, JobState.Failed, null, error, CancellationToken.None);

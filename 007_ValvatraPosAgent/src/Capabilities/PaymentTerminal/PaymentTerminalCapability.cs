@@ -124,7 +124,7 @@ public sealed class PaymentTerminalCapability : IPosCapabilityModule
                 request.Mid, request.Tid, JsonSerializer.Serialize(request), cancellationToken);
 
             // Solo los Jobs nuevos en cola se evalúan y despachan; los demás se atienden por idempotencia.
-            if (job.State == JobState.Queued && !_acceptedCharges.ContainsKey(job.JobId))
+            if (job.State == JobState.Pending && !_acceptedCharges.ContainsKey(job.JobId))
             {
                 try
                 {

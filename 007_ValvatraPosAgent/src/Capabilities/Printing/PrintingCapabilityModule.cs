@@ -72,8 +72,8 @@ public sealed class PrintingCapabilityModule : IPosCapabilityModule
             Name: Name,
             Versions: SupportedVersions,
             Kind: "job",
-            State: resolution.IsUsable ? "ready" : "unavailable",
-            RequiredPermissions: ["pairing", "device"],
+            Status: resolution.IsUsable ? "ready" : "unavailable",
+            RequiresSession: ["pairing", "device"],
             Limits: resolution.Name is null
                 ? null
                 : new

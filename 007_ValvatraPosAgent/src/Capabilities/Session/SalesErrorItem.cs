@@ -1,6 +1,5 @@
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Mvc;
-using Valvatra.Pos.Agent.Data.Repositories;
 
 namespace Valvatra.Pos.Agent.Capabilities.Session;
 
