@@ -1,6 +1,7 @@
 using SkiaSharp;
 using ZXing;
 using ZXing.Common;
+using ZXing.Rendering;
 
 namespace Valvatra.Sales.Reports;
 
@@ -34,7 +35,7 @@ public static class BarcodeRenderer
         string trimmed = code.Trim();
 
         // Resolver la auto-selección de símbología si se pidió Auto.
-        BarcodeFormat format = BarcodeFormat.CODE_128;
+        BarcodeFormat format = symbology == BarcodeSymbology.Ean13 ? BarcodeFormat.EAN_13 : BarcodeFormat.CODE_128;
         if (symbology == BarcodeSymbology.Auto)
         {
             // A 13-digit code whose check digit does not match is not rejected here. It falls

@@ -6,5 +6,6 @@ namespace Valvatra.Sales.Reports;
 public enum BarcodeSymbology
 {
     Ean13 = 0,
-    Code128 = 1
+    Code128 = 1,
+    Auto = 2
 }

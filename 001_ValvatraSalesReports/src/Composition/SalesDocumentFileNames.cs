@@ -14,7 +14,7 @@ internal static class SalesDocumentFileNames
         $"cupon-{Sanitize(model.DocumentNumber)}-{couponIndex + 1}.pdf";
 
     internal static string CardPaymentVoucher(CardPaymentVoucherModel model, int voucherIndex) =>
-        $"voucher-{Sanitize(model.DocumentNumber)}-{voucherIndex + 1}-{(model.Copy == VoucherCopyKind.Original ? "original" : "cliente")}.pdf";
+        $"voucher-{Sanitize(model.DocumentNumber)}-{voucherIndex + 1}-{(model.Copy == CardVoucherCopy.Original ? "original" : "cliente")}.pdf";
 
     internal static string SalePrintBundle(SalePrintBundle bundle) => $"venta-{Sanitize(bundle.DocumentNumber)}-paquete.pdf";
     /// <summary>

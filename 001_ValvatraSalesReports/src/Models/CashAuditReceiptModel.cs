@@ -84,3 +84,6 @@ public sealed class CashAuditReceiptModel
 /// <param name="Quantity">Cantidad contada de esa denominación.</param>
 /// <param name="Amount">Monto total de la línea.</param>
 public sealed record CashAuditReceiptDenomination(decimal? Value, string Description, int Quantity, decimal Amount);
+
+/// <summary>Una forma de pago no efectivo del arqueo: lo contado frente a lo que registra el sistema.</summary>
+public sealed record CashAuditReceiptTender(string Name, decimal PhysicalAmount, decimal SystemAmount);
