@@ -1,0 +1,27 @@
+// Examples console: dotnet run --project examples/Valvatra.Examples -- <command> <input.json> <outdir>
+using Valvatra.Examples;
+
+if (args.Length < 3)
+{
+    Console.Error.WriteLine("uso: <comando> <entrada.json> <carpeta-salida>");
+    Console.Error.WriteLine("comandos 001: " + string.Join(", ", SalesReportsExamples.Commands) + ", service");
+    return 2;
+}
+
+string command = args[0], input = args[1], outDir = args[2];
+Directory.CreateDirectory(outDir);
+
+switch (command)
+{
+    case "service":
+        await SalesReportsExamples.RunServiceAsync(input, outDir);
+        break;
+    case var c when SalesReportsExamples.Commands.Contains(c):
+        SalesReportsExamples.Render(c, input, outDir);
+        break;
+    default:
+        Console.Error.WriteLine($"comando desconocido: {command}");
+        return 2;
+}
+
+return 0;
