@@ -1,10 +1,18 @@
 // Examples console: dotnet run --project examples/Valvatra.Examples -- <command> <input.json> <outdir>
+// (the 002 and 005 commands print their result and take no outdir)
 using Valvatra.Examples;
+
+if (args.Length == 2 && EInvoiceExamples.Commands.Contains(args[0]))
+    return await EInvoiceExamples.RunAsync(args[0], args[1]);
+if (args.Length == 2 && args[0] == PromotionsExamples.Command)
+    return await PromotionsExamples.RunAsync(args[1]);
 
 if (args.Length < 3)
 {
     Console.Error.WriteLine("uso: <comando> <entrada.json> <carpeta-salida>");
     Console.Error.WriteLine("comandos 001: " + string.Join(", ", SalesReportsExamples.Commands) + ", service");
+    Console.Error.WriteLine("uso: <comando> <entrada>  (002: " + string.Join(", ", EInvoiceExamples.Commands) +
+                            "; 005: " + PromotionsExamples.Command + ")");
     return 2;
 }
 

@@ -26,7 +26,7 @@ public class AccessKeyComputer : IAccessKeyGenerator
 
     private static string Segment(string value, int length, string name)
     {
-        if (string.IsNullOrEmpty(value) || value.Length != length || !value.All(char.IsDigit))
+        if (string.IsNullOrEmpty(value) || value.Length != length || !value.All(char.IsAsciiDigit))
         {
             throw new ArgumentException($"El segmento '{name}' de la clave de acceso debe tener {length} dígitos numéricos.", name);
         }

@@ -19,7 +19,7 @@ public sealed record ProductFieldValues(
         "Sku" => Sku,
         "Description" => Description,
         "ShortDescription" => ShortDescription,
-        "Weight" => Weight.ToString("0.####", CultureInfo.CurrentCulture),
+        "Weight" => Weight.ToString("0.####", CultureInfo.InvariantCulture),
         "EanCode" => EanCode,
         "Collection" => Collection,
         _ => null
