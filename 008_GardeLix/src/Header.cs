@@ -211,13 +211,13 @@ namespace GardeLix
                     case ((int)ECodigosRecepcion.TarjetaHabiente):
                         Recive.TarjetaHabiente = Campos[i].Data;
                         break;
-                    case ((int)ECodigosRecepcion.NumeroAprovacion):
+                    case ((int)ECodigosRecepcion.NumeroAprobacion):
                         Recive.NumeroAprobacion = Campos[i].Data;
                         break;
                     case ((int)ECodigosRecepcion.NombreEmisor):
                         Recive.NombreEmisor = Campos[i].Data;
                         break;
-                    case ((int)ECodigosRecepcion.ReferenciaEnmascarada):
+                    case ((int)ECodigosRecepcion.Referencia):
                         Recive.Referencia = Campos[i].Data;
                         break;
                     case ((int)ECodigosRecepcion.CodigoAdquiriente):
@@ -256,13 +256,13 @@ namespace GardeLix
                     case ((int)ECodigosRecepcion.IVACalculado):
                         Recive._IVACalculado = Campos[i].Data;
                         break;
-                    case ((int)ECodigosRecepcion.DiferidoDiferido):
+                    case ((int)ECodigosRecepcion.TipoDifCuotas):
                         Recive._TipoDifCuotas = Campos[i].Data;
                         break;
                     case ((int)ECodigosRecepcion.TipoLectura):
                         Recive.TipoLectura = Campos[i].Data;
                         break;
-                    case ((int)ECodigosRecepcion.TipoCuenta):
+                    case ((int)ECodigosRecepcion.TipoTarjeta):
                         Recive.TipoTarjeta = Campos[i].Data;
                         break;
                 }

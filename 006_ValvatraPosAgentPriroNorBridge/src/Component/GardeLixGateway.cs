@@ -171,7 +171,7 @@ internal sealed class GardeLixGateway
     {
         try
         {
-            var send = _posType.GetProperty("Envio")?.GetValue(_pos);
+            var send = _posType.GetProperty("Envio", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(_pos);
             return send?.GetType().GetProperty("TramaEnvio")?.GetValue(send) as string;
         }
         catch
