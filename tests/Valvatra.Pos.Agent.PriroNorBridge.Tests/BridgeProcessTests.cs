@@ -6,7 +6,8 @@ namespace Valvatra.Pos.Agent.PriroNorBridge.Tests;
 // The bridge exe run under mono, in real mode against the PinPad stand-in (Xvfb for GardeLix's form).
 public class BridgeProcessTests(BridgeFixture fx) : IClassFixture<BridgeFixture>
 {
-    private static string S(JsonElement e, string name) => e.GetProperty("result").GetProperty(name).ToString();
+    private static string S(JsonElement e, string name) =>
+        (e.TryGetProperty("result", out var r) ? r : throw new Xunit.Sdk.XunitException(e.ToString())).GetProperty(name).ToString();
 
     [Fact]
     public void Health_ReportsRealModeWithGardeLixLoaded()
