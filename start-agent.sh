@@ -18,4 +18,5 @@ dotnet 007_ValvatraPosAgent/src/bin/Debug/net10.0/Valvatra.Pos.Agent.dll \
   --Agent:StateRoot="$STATE" \
   --Agent:EnrollmentGrant=ENROLL-1001 \
   --Endpoints:Base="$BO/" \
+  --Agent:Sync:CatalogBaseUrl="$BO/api/catalog/" \
   "$@"

@@ -267,7 +267,7 @@ public sealed class OfflineSyncCapability : IPosCapabilityModule
         }
 
         // Required text fields are trimmed before saving. Optional fields stay null when absent,
-        // and locally remembered customers are never anonymous.
+        // and locally remembered customers are never the default (anonymous) customer.
         _store.UpsertLocalCustomer(
             new CatalogCustomer(
                 request.CustomerId,
@@ -278,7 +278,7 @@ public sealed class OfflineSyncCapability : IPosCapabilityModule
                 request.IdTypeCode?.Trim(),
                 request.TaxId?.Trim(),
                 request.CustomerTypeId,
-                IsAnonymous: false),
+                IsDefault: false),
             _clock.GetUtcNow().UtcDateTime);
 
         return new { saved = true };
