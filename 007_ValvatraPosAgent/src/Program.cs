@@ -22,6 +22,7 @@ builder.Services.AddCors(o => o.AddDefaultPolicy(p => p
     .AllowAnyOrigin().AllowAnyHeader().AllowAnyMethod().WithExposedHeaders(CapabilityEndpoints.CorrelationHeader)));
 builder.Services.AddAgentHost(builder.Configuration, stateRoot, dbPath);
 builder.Services.AddOfflineSync(builder.Configuration, dbPath);
+builder.Services.AddBenefitResolution(builder.Configuration, dbPath);
 
 var app = builder.Build();
 app.UseCors();
