@@ -214,7 +214,7 @@ LIMIT $limit;";
     /// <summary>Active products whose SKU or description holds the term, by description.</summary>
     public IReadOnlyList<CatalogProduct> SearchProducts(string term, int limit, int offset = 0, bool onlyPrepared = false) =>
         ReadProducts(@"
-SELECT Json FROM CatalogProducts
+SELECT Json, IsActive FROM CatalogProducts
 WHERE IsActive = 1
   AND ($onlyPrepared = 0 OR EsPreparadoKit = 1)
   AND ($term = '' OR instr(lower(Sku), $term) > 0 OR instr(lower(Description), $term) > 0)
@@ -224,7 +224,7 @@ LIMIT $limit OFFSET $offset;",
 
     /// <summary>The stored products among the ids (deactivated ones too, with IsActive false).</summary>
     public IReadOnlyList<CatalogProduct> GetProductsByIds(IReadOnlyCollection<int> productIds) =>
-        ReadProducts("SELECT Json FROM CatalogProducts WHERE ProductId IN (SELECT value FROM json_each($ids)) ORDER BY ProductId;",
+        ReadProducts("SELECT Json, IsActive FROM CatalogProducts WHERE ProductId IN (SELECT value FROM json_each($ids)) ORDER BY ProductId;",
             ("$ids", JsonSerializer.Serialize(productIds)));
 
     public void ReplaceFeaturedProducts(IReadOnlyList<int> orderedProductIds)
@@ -243,7 +243,7 @@ LIMIT $limit OFFSET $offset;",
     /// <summary>The featured products in their order, only those stored and active.</summary>
     public IReadOnlyList<CatalogProduct> GetFeaturedProducts() =>
         ReadProducts(@"
-SELECT p.Json FROM CatalogFeatured f JOIN CatalogProducts p ON p.ProductId = f.ProductId
+SELECT p.Json, p.IsActive FROM CatalogFeatured f JOIN CatalogProducts p ON p.ProductId = f.ProductId
 WHERE p.IsActive = 1 ORDER BY f.Position;");
 
     public CatalogSyncState GetSyncState(string collection)
@@ -367,7 +367,8 @@ ON CONFLICT (CacheKey) DO UPDATE SET Json = excluded.Json, UpdatedAtUtc = exclud
         var products = new List<CatalogProduct>();
         while (reader.Read())
         {
-            products.Add(JsonSerializer.Deserialize<CatalogProduct>(reader.GetString(0), Json)!);
+            // IsActive lives in its column: a deactivation does not rewrite the product's JSON.
+            products.Add(JsonSerializer.Deserialize<CatalogProduct>(reader.GetString(0), Json)! with { IsActive = reader.GetBoolean(1) });
         }
 
         return products;
