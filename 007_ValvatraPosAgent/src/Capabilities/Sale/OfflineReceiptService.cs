@@ -87,9 +87,10 @@ public sealed class OfflineReceiptService : IOfflineReceiptService
 
     public async Task<ReprintOutcome> ReprintAsync(Guid clientReference, CancellationToken cancellationToken)
     {
-        // Only the client reference identifies the receipt here. Id is 0 and Version is null.
+        // Only the client reference identifies the receipt here. CompanyId is 0 and TransactionId is null.
         var document = await _source.GetReceiptAsync(
-            new SaleDocumentKey(Id: 0, Version: null, ClientReference: clientReference),
+            new SaleDocumentKey(CompanyId: 0, TransactionId: null, ClientReference: clientReference),
+            paperWidthMmOverride: null,
             cancellationToken: cancellationToken);
         if (document is null)
             return new ReprintOutcome(Found: false, Printed: false, Pages: 0);
