@@ -18,8 +18,6 @@ public static class SaleRegistration
 {
     public static IServiceCollection AddSale(this IServiceCollection services, IConfiguration configuration, string dbPath)
     {
-        services.AddHttpClient("sales-catalog");
-
         services.AddSingleton<ISaleStore>(_ => new SqliteSaleStore(dbPath));
         services.AddSingleton<IDocumentSnapshotStore>(_ => new SqliteDocumentSnapshotStore(dbPath));
         services.AddSingleton<IFiscalLeaseStore>(_ => new SqliteFiscalLeaseStore(dbPath));
