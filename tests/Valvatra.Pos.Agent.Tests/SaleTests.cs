@@ -81,6 +81,8 @@ public class SaleTests(SaleAgent fixture) : IClassFixture<SaleAgent>
     [Fact]
     public async Task Assign_and_persist_give_consecutive_numbers_and_a_retry_keeps_its_number()
     {
+        // offline-sync reads the same lease: with a block it no longer holds readiness back.
+        Assert.False((await Agent.GetJsonAsync("/v1/offline-sync/status")).GetProperty("fiscalLease").GetProperty("blocksReadiness").GetBoolean());
         var session = Guid.NewGuid();
         var (status, assigned) = await Agent.PostAsync("/v1/sale/assign-number", new { clientReference = Guid.NewGuid(), sessionClientReference = session });
         Assert.Equal(HttpStatusCode.OK, status);
