@@ -40,8 +40,9 @@ public class OfflineSyncTests(SyncedAgent synced) : IClassFixture<SyncedAgent>
 {
     private AgentProcess Agent => synced.Agent;
 
+    /// <summary>A 0 % refill threshold keeps the sale's refill loop from taking a fiscal block (and a device token).</summary>
     public static Task<AgentProcess> StartAsync(params string[] args) =>
-        AgentProcess.StartAsync(args: ["--Agent:Sync:CatalogBaseUrl={BackOfficeUrl}api/catalog/", .. args]);
+        AgentProcess.StartAsync(args: ["--Agent:Sync:CatalogBaseUrl={BackOfficeUrl}api/catalog/", "--Agent:Sync:RefillThresholdPercent=0", .. args]);
 
     public static async Task<JsonElement> WaitJobAsync(AgentProcess agent, string jobId)
     {
