@@ -21,6 +21,7 @@ public static class BackOfficeProgram
 
         var app = builder.Build();
         app.MapAuth(state);
+        app.MapCustomers(state);
         return app;
     }
 }
