@@ -23,6 +23,7 @@ public static class BackOfficeProgram
         app.MapAuth(state);
         app.MapCatalog(state);
         app.MapCustomers(state);
+        app.MapSale(state);
         return app;
     }
 }
