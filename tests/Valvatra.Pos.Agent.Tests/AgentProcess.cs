@@ -40,6 +40,7 @@ public sealed class AgentProcess : IAsyncDisposable
     }
 
     /// <param name="grant">Agent:EnrollmentGrant; null starts unenrolled.</param>
+    /// <param name="args">Extra agent settings; "{BackOfficeUrl}" in them becomes the stand-in's URL.</param>
     public static async Task<AgentProcess> StartAsync(string? grant = "ENROLL-1001", string? stateRoot = null, params string[] args)
     {
         var backOffice = BackOfficeProgram.Build(["--urls", "http://127.0.0.1:0"]);
@@ -63,7 +64,7 @@ public sealed class AgentProcess : IAsyncDisposable
                      $"--Agent:Port={port}",
                      $"--Agent:StateRoot={stateRoot}",
                      $"--Endpoints:Base={backOfficeUrl}",
-                 }.Concat(grant is null ? [] : [$"--Agent:EnrollmentGrant={grant}"]).Concat(args))
+                 }.Concat(grant is null ? [] : [$"--Agent:EnrollmentGrant={grant}"]).Concat(args.Select(a => a.Replace("{BackOfficeUrl}", backOfficeUrl))))
         {
             start.ArgumentList.Add(a);
         }
