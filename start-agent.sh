@@ -19,4 +19,5 @@ dotnet 007_ValvatraPosAgent/src/bin/Debug/net10.0/Valvatra.Pos.Agent.dll \
   --Agent:EnrollmentGrant=ENROLL-1001 \
   --Endpoints:Base="$BO/" \
   --Agent:Sync:CatalogBaseUrl="$BO/api/catalog/" \
+  --Agent:Sync:ManagementBaseUrl="$BO/api/management/" \
   "$@"

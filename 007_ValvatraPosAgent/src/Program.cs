@@ -23,6 +23,7 @@ builder.Services.AddCors(o => o.AddDefaultPolicy(p => p
 builder.Services.AddAgentHost(builder.Configuration, stateRoot, dbPath);
 builder.Services.AddOfflineSync(builder.Configuration, dbPath);
 builder.Services.AddBenefitResolution(builder.Configuration, dbPath);
+builder.Services.AddCustomer(builder.Configuration, dbPath);
 builder.Services.AddSale(builder.Configuration, dbPath);
 
 var app = builder.Build();
