@@ -159,8 +159,8 @@ public sealed class DiagnosticsCapability : IPosCapabilityModule
             StartedAtUtc: ProcessStartedAtUtc,
             UptimeSeconds: uptimeSeconds,
             LogDirectory: _environment.LogDirectory,
-            AgentLogCount: agentLogCount,
-            DbBytes: dbBytes,
+            LogRowCount: agentLogCount,
+            DbSizeBytes: dbBytes,
             Update: BuildUpdateStatus());
 
         return Task.FromResult<object?>(status);
@@ -274,11 +274,11 @@ public sealed class DiagnosticsCapability : IPosCapabilityModule
             CurrentVersion: _updateContext.CurrentVersion.ToString(),
             Enabled: options.Enabled,
             FeedUrl: options.FeedUrl,
-            Supported: supported,
-            NotSupportedReason: supported ? null : (_updater as FeedAgentUpdater)?.DescribeNotOperational(),
+            Operational: supported,
+            NotOperationalReason: supported ? null : (_updater as FeedAgentUpdater)?.DescribeNotOperational(),
             IntervalSeconds: intervalSeconds,
             LastCheckAtUtc: snapshot.LastCheckAtUtc,
-            NextCheckAtUtc: supported ? snapshot.LastCheckAtUtc?.AddSeconds(intervalSeconds) : null,
+            NextCheckDueUtc: supported ? snapshot.LastCheckAtUtc?.AddSeconds(intervalSeconds) : null,
             LastOutcome: snapshot.LastOutcome?.ToString(),
             LastDetail: snapshot.LastDetail,
             LastManifestVersion: snapshot.LastManifestVersion,
@@ -286,7 +286,7 @@ public sealed class DiagnosticsCapability : IPosCapabilityModule
             LastFeedContactAtUtc: snapshot.LastFeedContactAtUtc,
             QuarantinedVersion: quarantined,
             OutboxPending: _outbox.PendingCount + _outbox.DeadLetterCount,
-            ActingAsService: _updateContext.IsServiceHosted);
+            ServiceHosted: _updateContext.IsServiceHosted);
     }
 
     private static LogEntryDto ToDto(AgentLogEntry entry) => new(

@@ -1,17 +1,7 @@
 namespace Valvatra.Pos.Agent.Capabilities.Diagnostics;
 
-/// <summary>One audit log row.</summary>
-public sealed record LogEntryDto(
-    long Id,
-    long TimestampUtc,
-    string? RequestId,
-    string? Caller,
-    string Capability,
-    string RequestJson,
-    string ResultJson);
-
 /// <summary>
-/// A page of audit log rows. <see cref="NextCursor"/> is the cursor for the next page.
+/// A page of log rows (<see cref="LogEntryDto"/>). <see cref="NextCursor"/> is the cursor for the next page.
 /// </summary>
 public sealed record LogPageDto(
     System.Collections.Generic.IReadOnlyList<LogEntryDto> Entries,

@@ -215,12 +215,12 @@ public sealed class PrintingSelfTest
         // OperatorConfirmed is always null when a run is recorded, and the result detail is stored
         // as the operator-facing text.
         _settings.RecordSelfTest(new PrintingSelfTestRecord(
-            RanAt: nowUtc,
+            AtUtc: nowUtc,
             Outcome: result.Outcome,
-            PrinterName: printerName,
-            ChallengeCode: result.ChallengeCode,
-            OperatorConfirmed: null,
-            OperatorResult: result.Detail));
+            Printer: printerName,
+            Code: result.ChallengeCode,
+            Confirmed: null,
+            Detail: result.Detail));
 
         // The level is logged as its numeric value.
         _logger.LogInformation("printing: self-test {Outcome} en nivel {Level} sobre '{Printer}' (código {Code}).",
