@@ -21,6 +21,8 @@ public static class BackOfficeProgram
 
         var app = builder.Build();
         app.MapAuth(state);
+        app.MapCatalog(state);
+        app.MapSale(state);
         return app;
     }
 }
