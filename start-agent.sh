@@ -20,4 +20,6 @@ dotnet 007_ValvatraPosAgent/src/bin/Debug/net10.0/Valvatra.Pos.Agent.dll \
   --Endpoints:Base="$BO/" \
   --Agent:Sync:CatalogBaseUrl="$BO/api/catalog/" \
   --Agent:Sync:ManagementBaseUrl="$BO/api/management/" \
+  --Agent:Update:Enabled=true \
+  --Agent:Update:FeedUrl="$BO/updates/agent/" \
   "$@"

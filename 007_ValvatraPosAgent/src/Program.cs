@@ -25,11 +25,14 @@ builder.Services.AddPrinting(builder.Configuration, dbPath);
 builder.Services.AddOfflineSync(builder.Configuration, dbPath);
 builder.Services.AddCustomer(builder.Configuration, dbPath);
 builder.Services.AddSale(builder.Configuration, dbPath);
+builder.Services.AddDiagnostics(builder.Configuration, dbPath);
+builder.Services.AddLifecycle(builder.Configuration, dbPath);
 
 var app = builder.Build();
 app.UseCors();
 app.MapCapabilities();
 app.MapIdentity();
+app.MapLifecycle();
 
 await app.Services.GetRequiredService<IJobRegistry>().RecoverOrphansAsync();
 

@@ -24,6 +24,7 @@ public static class BackOfficeProgram
         app.MapCatalog(state);
         app.MapCustomers(state);
         app.MapSale(state);
+        app.MapUpdate(state);
         return app;
     }
 }
