@@ -40,6 +40,7 @@ public sealed class AgentProcess : IAsyncDisposable
     }
 
     /// <param name="grant">Agent:EnrollmentGrant; null starts unenrolled.</param>
+    /// <param name="args">Extra agent settings; "{backoffice}" stands for the stand-in's base URL (ends in "/").</param>
     public static async Task<AgentProcess> StartAsync(string? grant = "ENROLL-1001", string? stateRoot = null, params string[] args)
     {
         var backOffice = BackOfficeProgram.Build(["--urls", "http://127.0.0.1:0"]);
@@ -63,7 +64,7 @@ public sealed class AgentProcess : IAsyncDisposable
                      $"--Agent:Port={port}",
                      $"--Agent:StateRoot={stateRoot}",
                      $"--Endpoints:Base={backOfficeUrl}",
-                 }.Concat(grant is null ? [] : [$"--Agent:EnrollmentGrant={grant}"]).Concat(args))
+                 }.Concat(grant is null ? [] : [$"--Agent:EnrollmentGrant={grant}"]).Concat(args.Select(a => a.Replace("{backoffice}", backOfficeUrl))))
         {
             start.ArgumentList.Add(a);
         }
