@@ -21,15 +21,19 @@ builder.Services.ConfigureHttpJsonOptions(o => o.SerializerOptions.Converters.Ad
 builder.Services.AddCors(o => o.AddDefaultPolicy(p => p
     .AllowAnyOrigin().AllowAnyHeader().AllowAnyMethod().WithExposedHeaders(CapabilityEndpoints.CorrelationHeader)));
 builder.Services.AddAgentHost(builder.Configuration, stateRoot, dbPath);
+builder.Services.AddPrinting(builder.Configuration, dbPath);
 builder.Services.AddOfflineSync(builder.Configuration, dbPath);
 builder.Services.AddBenefitResolution(builder.Configuration, dbPath);
 builder.Services.AddCustomer(builder.Configuration, dbPath);
 builder.Services.AddSale(builder.Configuration, dbPath);
+builder.Services.AddDiagnostics(builder.Configuration, dbPath);
+builder.Services.AddLifecycle(builder.Configuration, dbPath);
 
 var app = builder.Build();
 app.UseCors();
 app.MapCapabilities();
 app.MapIdentity();
+app.MapLifecycle();
 
 await app.Services.GetRequiredService<IJobRegistry>().RecoverOrphansAsync();
 
