@@ -21,6 +21,7 @@ builder.Services.ConfigureHttpJsonOptions(o => o.SerializerOptions.Converters.Ad
 builder.Services.AddCors(o => o.AddDefaultPolicy(p => p
     .AllowAnyOrigin().AllowAnyHeader().AllowAnyMethod().WithExposedHeaders(CapabilityEndpoints.CorrelationHeader)));
 builder.Services.AddAgentHost(builder.Configuration, stateRoot, dbPath);
+builder.Services.AddPaymentTerminal(builder.Configuration, dbPath);
 
 var app = builder.Build();
 app.UseCors();

@@ -87,7 +87,7 @@ public sealed partial class CardBatchService : ICardBatchService
                 return;
             }
 
-            await _store.UpsertAsync(mid, tid, FirstLote, "OPEN", leftThresholdUtc: null, cancellationToken);
+            await _store.UpsertAsync(mid, tid, FirstLote, "OPEN", lastSettledAtUtc: null, cancellationToken);
             _logger.LogInformation("[BATCH] Lote inicializado en 1 para el terminal nuevo {Mid}/{Tid}.", mid, tid);
         }
         finally
@@ -141,7 +141,7 @@ public sealed partial class CardBatchService : ICardBatchService
     }
 
     /// <summary>
-    /// Cobros a tarjeta sin resolver (incluidos los pendientes de impresión) que pertenecen
+    /// Cobros a tarjeta sin resolver (incluidos los ya acusados por el operador) que pertenecen
     /// al terminal y al lote que se va a cerrar.
     /// </summary>
     /// <remarks>
@@ -165,7 +165,7 @@ public sealed partial class CardBatchService : ICardBatchService
         }
 
         IReadOnlyList<OrphanChargeRow> orphans = await _jobs.GetOrphanChargesAsync(
-            DateTime.UtcNow, includePrintPending: true, cancellationToken);
+            DateTime.UtcNow, includeAcknowledged: true, cancellationToken);
 
         // Los cobros sin par anotado pertenecen al dispositivo del alta.
         bool closesDefaultDevice = ReferenceEquals(terminal, ResolveTerminal(null, null));

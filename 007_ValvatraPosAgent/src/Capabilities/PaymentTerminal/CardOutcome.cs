@@ -17,4 +17,12 @@ public enum CardOutcome
     /// El pedido no llegó a enviarse al terminal.
     /// </summary>
     NotSent,
+    /// <summary>
+    /// El pedido pudo llegar al terminal pero no se sabe si se aplicó: se confirma antes de reintentar.
+    /// </summary>
+    Uncertain,
+    /// <summary>
+    /// El terminal no encontró la transacción original (RE/39): no se sabe si el cobro quedó aplicado.
+    /// </summary>
+    OriginalTransactionNotFound,
 }

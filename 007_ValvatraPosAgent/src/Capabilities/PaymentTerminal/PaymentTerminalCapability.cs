@@ -496,7 +496,7 @@ public sealed class PaymentTerminalCapability : IPosCapabilityModule
 
     /// <summary>
     /// Compensa un cobro aprobado que el POS no consumió. Intent = <c>fortuitous</c> o, por
-    /// defecto, <c>notDone</c>.
+    /// defecto, la anulación atendida (<c>void</c>).
     /// </summary>
     private async Task<object?> CompensateAsync(CapabilityContext context, CancellationToken cancellationToken)
     {
@@ -509,11 +509,11 @@ public sealed class PaymentTerminalCapability : IPosCapabilityModule
         var job = await _jobs.GetAsync(body.JobId, cancellationToken)
                   ?? throw new CapabilityException("payment-terminal.job_not_found", "Job no encontrado.");
 
-        // Any intent other than a case-insensitive "fortuitous" falls back to NotDone, and that
+        // Any intent other than a case-insensitive "fortuitous" falls back to Void, and that
         // includes a null or mistyped one.
         var intent = string.Equals(body.Intent, "fortuitous", StringComparison.OrdinalIgnoreCase)
             ? CompensationIntent.Fortuitous
-            : CompensationIntent.NotDone;
+            : CompensationIntent.Void;
 
         // Corre hasta cerrar contra el banco aunque el cliente se desconecte.
         var result = await _compensation.CompensateAsync(job, intent, body.Simulate, TerminalIgnoringClientCancellation);

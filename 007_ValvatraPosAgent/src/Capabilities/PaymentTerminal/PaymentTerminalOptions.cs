@@ -58,6 +58,12 @@ public sealed class PaymentTerminalOptions
         /// The default delays grow 1, 2, 5, 10 and 30 seconds.
         /// </summary>
         public int[] RestartDelaysSeconds { get; set; } = [1, 2, 5, 10, 30];
+
+        /// <summary>
+        /// Programa que corre el satélite de .NET Framework cuando no se lanza directo (fuera de
+        /// Windows: <c>mono</c>); vacío lanza el exe. Puede llevar argumentos, separados por espacio.
+        /// </summary>
+        public string Launcher { get; set; } = string.Empty;
     }
 
     /// <summary>

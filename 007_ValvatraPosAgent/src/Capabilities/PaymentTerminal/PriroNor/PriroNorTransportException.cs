@@ -6,7 +6,7 @@ namespace Valvatra.Pos.Agent.Capabilities.PaymentTerminal.PriroNor;
 /// </summary>
 public sealed class PriroNorTransportException : Exception
 {
-    public PriroNorTransportException(string message, bool isTimeout, Exception? inner = null)
+    public PriroNorTransportException(string message, bool isTimeout = false, Exception? inner = null)
         : base(message, inner)
     {
         // The simulated transport raises this with true for .99 cents, so callers can tell a

@@ -7,8 +7,16 @@ namespace Valvatra.Pos.Agent.Capabilities.PaymentTerminal.PriroNor.V171;
 /// Componente de seguridad estatico PriroNor 1.7.1. Devuelve 32 HEXA: dato dinamico
 /// de 16 HEXA generado por el agente + DES(triple DES ECB) del dato fijo usando dinamico+derecha.
 /// </summary>
-public sealed class PriroNor171SecurityComponent(string fixedData, string rightKey)
+public sealed class PriroNor171SecurityComponent(string fixedData, string rightKey) : ISecurityComponent
 {
+    /// <summary>El bloque no depende del mensaje: es el mismo componente estático.</summary>
+    public string Generate(string message) => Generate();
+
+    /// <summary>Un bloque es válido si su segunda mitad es el cifrado del dato fijo con su propia mitad dinámica.</summary>
+    public bool Validate(string message, string block)
+        => IsHex(block, 32)
+           && string.Equals(block[16..], Encrypt(_fixedData, block[..16].ToUpperInvariant() + _rightKey), StringComparison.OrdinalIgnoreCase);
+
     /// <summary>
     /// Both values must be exactly 16 hex chars, which is 8 bytes. Anything else throws when the
     /// component is built, not when Generate runs.
