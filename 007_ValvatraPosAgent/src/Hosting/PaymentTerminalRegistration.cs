@@ -13,6 +13,7 @@ public static class PaymentTerminalRegistration
 
         services.AddSingleton<ICardProtocolFrameStore>(_ => new SqliteCardProtocolFrameStore(dbPath));
         services.AddSingleton<ICardBatchStore>(_ => new SqliteCardBatchStore(dbPath));
+        services.AddSingleton<IServerTerminalConfigSource, ServerTerminalConfigSource>();
         services.AddSingleton<CardTerminalDeviceRegistry>();
         services.AddSingleton<ICardTerminalDeviceRegistry>(sp => sp.GetRequiredService<CardTerminalDeviceRegistry>());
         services.AddSingleton<ICardPaymentTerminal, RoutingCardPaymentTerminal>();
@@ -20,6 +21,7 @@ public static class PaymentTerminalRegistration
         services.AddSingleton<ICardBatchService, CardBatchService>();
         services.AddSingleton<ICompensationService, CompensationService>();
         services.AddSingleton<ICreditNoteVoidService, CreditNoteVoidService>();
+        services.AddSingleton<ICardChargeReportClient, CardChargeReportClient>();
 
         services.AddSingleton<PaymentJobExecutor>();
         services.AddSingleton<IPaymentJobExecutor>(sp => sp.GetRequiredService<PaymentJobExecutor>());
