@@ -24,6 +24,7 @@ if (port <= 0 || settingsPath is null)
 var settings = JsonSerializer.Deserialize<PinPadSettings>(File.ReadAllText(settingsPath),
     new JsonSerializerOptions { PropertyNameCaseInsensitive = true })!;
 var g7 = new G7Terminal(new SecurityBlock(settings.FixedData, settings.RightKey), settings.CardNumber);
+var positional = new PositionalTerminal(settings.FixedData, settings.RightKey, settings.CardNumber);
 var listener = new TcpListener(IPAddress.Loopback, port);
 listener.Start();
 Console.WriteLine($"PinPad stand-in escuchando en 127.0.0.1:{port}");
@@ -42,10 +43,11 @@ while (true)
         if (body is null || body.Length == 0) continue;
 
         // The byte after HHHH tells the protocols apart: STX is GardeLix's 1.7.1 (G7) frame.
-        // The agent's positional driver frames ('P'/'L' ...) would get their own branch here.
+        // 'P'/'L' (MTIP PP/PC/LT) is the agent's own positional driver (PositionalTerminal.cs).
         byte[]? reply = body[0] switch
         {
             0x02 => g7.Answer(body),
+            (byte)'P' or (byte)'L' => positional.Answer(body),
             _ => null,
         };
         if (reply is null)
