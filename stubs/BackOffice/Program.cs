@@ -22,6 +22,7 @@ public static class BackOfficeProgram
         var app = builder.Build();
         app.MapAuth(state);
         app.MapCatalog(state);
+        app.MapPaymentTerminal(state);
         return app;
     }
 }

@@ -27,6 +27,10 @@ public static class PaymentTerminalRegistration
         services.AddSingleton<IPaymentJobExecutor>(sp => sp.GetRequiredService<PaymentJobExecutor>());
         services.AddHostedService(sp => sp.GetRequiredService<PaymentJobExecutor>());
 
+        services.AddHostedService<CardChargeReconciler>();
+        services.AddHostedService<CardBatchReconciler>();
+        services.AddHostedService<CardChargeReportWorker>();
+
         services.AddSingleton<PaymentTerminalCapability>();
         services.AddSingleton<IPosCapabilityModule>(sp => sp.GetRequiredService<PaymentTerminalCapability>());
         return services;
