@@ -31,36 +31,42 @@ Console.WriteLine($"PinPad stand-in escuchando en 127.0.0.1:{port}");
 
 while (true)
 {
-    using var client = await listener.AcceptTcpClientAsync();
-    client.ReceiveTimeout = 5000;
-    try
+    var accepted = await listener.AcceptTcpClientAsync();
+    // Each connection on its own task: GardeLix keeps its first connection open and idle, which must
+    // not hold up the requests that follow on new connections.
+    _ = Task.Run(() =>
     {
-        var stream = client.GetStream();
-        // GardeLix opens a connection at configure time and may close it without data.
-        var prefix = ReadExactly(stream, 4);
-        if (prefix is null) continue;
-        var body = ReadExactly(stream, Convert.ToInt32(Encoding.ASCII.GetString(prefix), 16));
-        if (body is null || body.Length == 0) continue;
+        using var client = accepted;
+        client.ReceiveTimeout = 5000;
+        try
+        {
+            var stream = client.GetStream();
+            // GardeLix opens a connection at configure time and may close it without data.
+            var prefix = ReadExactly(stream, 4);
+            if (prefix is null) return;
+            var body = ReadExactly(stream, Convert.ToInt32(Encoding.ASCII.GetString(prefix), 16));
+            if (body is null || body.Length == 0) return;
 
-        // The byte after HHHH tells the protocols apart: STX is GardeLix's 1.7.1 (G7) frame.
-        // 'P'/'L' (MTIP PP/PC/LT) is the agent's own positional driver (PositionalTerminal.cs).
-        byte[]? reply = body[0] switch
-        {
-            0x02 => g7.Answer(body),
-            (byte)'P' or (byte)'L' => positional.Answer(body),
-            _ => null,
-        };
-        if (reply is null)
-        {
-            Console.Error.WriteLine("Solicitud rechazada (sin respuesta).");
-            continue;
+            // The byte after HHHH tells the protocols apart: STX is GardeLix's 1.7.1 (G7) frame.
+            // 'P'/'L' (MTIP PP/PC/LT) is the agent's own positional driver (PositionalTerminal.cs).
+            byte[]? reply = body[0] switch
+            {
+                0x02 => g7.Answer(body),
+                (byte)'P' or (byte)'L' => positional.Answer(body),
+                _ => null,
+            };
+            if (reply is null)
+            {
+                Console.Error.WriteLine("Solicitud rechazada (sin respuesta).");
+                return;
+            }
+            stream.Write(reply);
         }
-        stream.Write(reply);
-    }
-    catch (Exception ex)
-    {
-        Console.Error.WriteLine("Conexión descartada: " + ex.Message);
-    }
+        catch (Exception ex)
+        {
+            Console.Error.WriteLine("Conexión descartada: " + ex.Message);
+        }
+    });
 }
 
 static byte[]? ReadExactly(NetworkStream stream, int count)
