@@ -23,7 +23,7 @@ printf '{ "fixedData": "%s", "rightKey": "%s" }\n' "$KEY_LEFT" "$KEY_RIGHT" > "$
 dotnet stubs/PinPad/bin/Debug/net10.0/PinPad.dll --port "$PINPAD_PORT" --settings "$STATE/pinpad.json" > "$STATE/pinpad.log" 2>&1 &
 PIDS+=($!)
 rm -f "$STATE/xvfb.display"
-Xvfb -displayfd 3 -nolisten tcp 3> "$STATE/xvfb.display" > "$STATE/xvfb.log" 2>&1 &
+Xvfb -displayfd 3 -nolisten tcp -noreset 3> "$STATE/xvfb.display" > "$STATE/xvfb.log" 2>&1 &
 PIDS+=($!)
 for _ in $(seq 50); do [ -s "$STATE/xvfb.display" ] && break; sleep 0.1; done
 export DISPLAY=":$(cat "$STATE/xvfb.display")" MONO_IOMAP=all

@@ -29,7 +29,7 @@ public sealed class PaymentTerminalFixture : IAsyncLifetime
     public async Task InitializeAsync()
     {
         var display = Enumerable.Range(200, 400).First(n => !File.Exists($"/tmp/.X11-unix/X{n}"));
-        _xvfb = Process.Start(new ProcessStartInfo("Xvfb", $":{display} -nolisten tcp") { RedirectStandardError = true })!;
+        _xvfb = Process.Start(new ProcessStartInfo("Xvfb", $":{display} -nolisten tcp -noreset") { RedirectStandardError = true })!;
         for (var i = 0; i < 100 && !File.Exists($"/tmp/.X11-unix/X{display}"); i++) await Task.Delay(50);
         Environment.SetEnvironmentVariable("DISPLAY", $":{display}");
         Environment.SetEnvironmentVariable("MONO_IOMAP", "all");
@@ -44,6 +44,7 @@ public sealed class PaymentTerminalFixture : IAsyncLifetime
             pinPad.ArgumentList.Add(a);
         _pinPad = Process.Start(pinPad)!;
         await _pinPad.StandardOutput.ReadLineAsync();
+        _ = _pinPad.StandardOutput.ReadToEndAsync();
 
         Agent = await AgentProcess.StartAsync("ENROLL-1001", state, [.. Settings(port, "Development")]);
     }
