@@ -25,6 +25,7 @@ public static class BackOfficeProgram
         app.MapCustomers(state);
         app.MapSale(state);
         app.MapUpdate(state);
+        app.MapPaymentTerminal(state);
         return app;
     }
 }
