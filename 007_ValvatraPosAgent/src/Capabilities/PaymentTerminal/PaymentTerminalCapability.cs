@@ -496,7 +496,7 @@ public sealed class PaymentTerminalCapability : IPosCapabilityModule
 
     /// <summary>
     /// Compensa un cobro aprobado que el POS no consumió. Intent = <c>fortuitous</c> o, por
-    /// defecto, la anulación atendida (<c>void</c>).
+    /// defecto, <c>notDone</c>.
     /// </summary>
     private async Task<object?> CompensateAsync(CapabilityContext context, CancellationToken cancellationToken)
     {
