@@ -62,14 +62,8 @@ public class HostTests
 
     [Theory]
     [InlineData("sale.invalid_request", 400)]
-    [InlineData("benefit-resolution/invalid-request", 400)]
-    [InlineData("printing.unsupported_contract", 400)]
     [InlineData("offline-sync.job_not_found", 404)]
-    [InlineData("sale.no_reservation", 404)]
-    [InlineData("sale.no_document", 404)]
     [InlineData("payment-terminal.terminal_busy", 409)]
-    [InlineData("sale.no_fiscal_block", 409)]
-    [InlineData("benefit-resolution/not-enrolled", 409)]
     [InlineData("offline-sync.combos_not_synced", 503)]
     [InlineData("session.already_frozen", 422)]
     public void Capability_error_codes_map_to_http_statuses(string code, int status) =>

@@ -1,18 +1,15 @@
-using Microsoft.Extensions.DependencyInjection.Extensions;
 using Valvatra.EInvoice.Shared.AccessKey;
 using Valvatra.Pos.Agent.Capabilities;
-using Valvatra.Pos.Agent.Capabilities.Printing;
 using Valvatra.Pos.Agent.Capabilities.Sale;
 using Valvatra.Pos.Agent.Capabilities.Session;
-using Valvatra.Sales.Reports;
 
 namespace Valvatra.Pos.Agent.Hosting;
 
 /// <summary>
 /// sale and session: the local sale queue, fiscal block and numbering (with 002's access key),
-/// offline receipts (001's renderer), the drain clients and services, the block refill and drain
-/// loops, and both capabilities. The device token, the "sales-catalog" client, Agent:Sync and the
-/// catalog store (receipt config) come from AddOfflineSync.
+/// offline receipts, the drain clients and services, the block refill and drain loops, and both
+/// capabilities. The device token, the "sales-catalog" client, Agent:Sync and the catalog store
+/// (receipt config) come from AddOfflineSync; 001's renderer and the image printer from AddPrinting.
 /// </summary>
 public static class SaleRegistration
 {
@@ -28,13 +25,6 @@ public static class SaleRegistration
         services.AddSingleton<IAccessKeyService, AccessKeyService>();
         services.AddSingleton<ILocalFiscalNumberingService, LocalFiscalNumberingService>();
 
-        // The printing module registers the renderer and the image printer too; these step aside
-        // for it. Off Windows the GDI printer reports itself unavailable without asking the resolver.
-        services.TryAddSingleton<ISalesReportRenderer, SalesReportRenderer>();
-        services.TryAddSingleton<IReceiptImagePrinter>(sp => new GdiImageReceiptPrinter(
-            sp.GetService<IPrinterResolver>()!,
-            TimeSpan.FromSeconds(PrintTimeoutGuard.DefaultTimeoutSeconds),
-            sp.GetRequiredService<ILogger<GdiImageReceiptPrinter>>()));
         services.AddSingleton<SnapshotDocumentSource>();
         services.AddSingleton<IOfflineReceiptService, OfflineReceiptService>();
 
