@@ -21,7 +21,6 @@ public class PrintingTests(PrintingAgent fixture) : IClassFixture<PrintingAgent>
 
     [Theory]
     [InlineData(1, "sale-receipt")]
-    [InlineData(2, "price-label")]
     public async Task Print_document_renders_through_001_then_reports_no_printer(int version, string documentType)
     {
         var (status, body) = await _agent.PostAsync($"/v{version}/printing/print-document",

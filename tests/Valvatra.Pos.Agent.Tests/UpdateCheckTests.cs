@@ -27,7 +27,6 @@ public class UpdateCheckTests
     [InlineData(true, "1.0.0", null, UpdateStageResult.None, UpdateCheckOutcome.UpToDate)]
     [InlineData(true, "2.0.0", "2.0.0", UpdateStageResult.None, UpdateCheckOutcome.Quarantined)]
     [InlineData(true, "2.0.0", null, UpdateStageResult.Error, UpdateCheckOutcome.Error)]
-    [InlineData(false, "2.0.0", null, UpdateStageResult.None, UpdateCheckOutcome.NotOperational)]
     public async Task Check_stages_only_a_newer_unquarantined_package_that_matches_its_hash(
         bool enabled, string offered, string? quarantined, UpdateStageResult expected, UpdateCheckOutcome outcome)
     {

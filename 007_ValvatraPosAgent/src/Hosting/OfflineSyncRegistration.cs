@@ -39,13 +39,11 @@ public static class OfflineSyncRegistration
         services.AddSingleton<ICatalogSyncJobExecutor>(sp => sp.GetRequiredService<CatalogSyncJobExecutor>());
         services.AddHostedService(sp => sp.GetRequiredService<CatalogSyncJobExecutor>());
 
-        // The fiscal lease store is the sale's; until it is registered the capability gets none and
-        // reports the lease as exhausted (SafeFiscalLeaseRemaining).
         services.AddSingleton(sp => new OfflineSyncCapability(
             sp.GetRequiredService<ICatalogStore>(),
             sp.GetRequiredService<IJobRegistry>(),
             sp.GetRequiredService<ICatalogSyncJobExecutor>(),
-            sp.GetService<IFiscalLeaseStore>(),
+            sp.GetRequiredService<IFiscalLeaseStore>(),
             sp.GetRequiredService<IOptions<OfflineSyncOptions>>(),
             sp.GetRequiredService<TimeProvider>()));
         services.AddSingleton<IPosCapabilityModule>(sp => sp.GetRequiredService<OfflineSyncCapability>());
