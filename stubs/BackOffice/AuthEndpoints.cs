@@ -22,9 +22,7 @@ public static class AuthEndpoints
                 }
             }
 
-            var register = new CashRegister(
-                entry.GetProperty("companyId").GetInt32(), entry.GetProperty("facilityId").GetInt64(),
-                entry.GetProperty("operationPointId").GetInt64(), entry.GetProperty("cashRegisterId").GetInt64());
+            var register = CashRegisterOf(entry);
             var secret = BackOfficeState.NewSecret();
             state.Secrets[register.CashRegisterId] = secret;
             return Results.Json(new Dictionary<string, object>
@@ -48,9 +46,7 @@ public static class AuthEndpoints
 
             var entry = state.Seed.GetProperty("enrollmentCodes").EnumerateArray()
                 .First(e => e.GetProperty("cashRegisterId").GetInt64() == request.CashRegisterId);
-            var register = new CashRegister(
-                entry.GetProperty("companyId").GetInt32(), entry.GetProperty("facilityId").GetInt64(),
-                entry.GetProperty("operationPointId").GetInt64(), request.CashRegisterId);
+            var register = CashRegisterOf(entry);
             var token = BackOfficeState.NewSecret();
             state.Tokens[token] = register;
             return Results.Json(new Dictionary<string, object>
@@ -62,6 +58,10 @@ public static class AuthEndpoints
             });
         });
     }
+
+    private static CashRegister CashRegisterOf(JsonElement entry) => new(
+        entry.GetProperty("companyId").GetInt32(), entry.GetProperty("facilityId").GetInt64(),
+        entry.GetProperty("operationPointId").GetInt64(), entry.GetProperty("cashRegisterId").GetInt64());
 
     public sealed record RedeemRequest(string? Code);
 
