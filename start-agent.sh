@@ -1,6 +1,7 @@
 #!/usr/bin/env bash
 # Starts the POS agent (007) on 127.0.0.1:17321 with the stand-ins it needs from stubs/.
-# Extra arguments go to the agent, e.g. --Agent:EnrollmentGrant=ENROLL-1002.
+# Extra arguments go to the agent, e.g. --Agent:EnrollmentGrant=ENROLL-1002. BACKOFFICE_SEED=file gives the
+# BackOffice stand-in another seed file.
 set -euo pipefail
 cd "$(dirname "$0")"
 STATE="${AGENT_STATE:-$PWD/state}"
@@ -9,7 +10,8 @@ PINPAD_PORT="${PINPAD_PORT:-9999}"
 mkdir -p "$STATE"
 
 dotnet build Valvatra.slnx -nologo -v q
-dotnet stubs/BackOffice/bin/Debug/net10.0/Valvatra.Stubs.BackOffice.dll --urls "http://127.0.0.1:$BACKOFFICE_PORT" > "$STATE/backoffice.log" 2>&1 &
+dotnet stubs/BackOffice/bin/Debug/net10.0/Valvatra.Stubs.BackOffice.dll --urls "http://127.0.0.1:$BACKOFFICE_PORT" \
+  ${BACKOFFICE_SEED:+--seed "$BACKOFFICE_SEED"} > "$STATE/backoffice.log" 2>&1 &
 PIDS=($!)
 trap 'kill "${PIDS[@]}" 2>/dev/null || true' EXIT
 

@@ -30,6 +30,8 @@ public static class CatalogEndpoints
                 .OrderBy(p => p.ModifiedAt)
                 .ToList();
             var page = changed.Take(ProductPageSize).ToList();
+            // A page never splits products that share a modifiedAt: those tied with its last one go with it.
+            page.AddRange(changed.Skip(page.Count).TakeWhile(p => p.ModifiedAt == page[^1].ModifiedAt));
             var hasMore = changed.Count > page.Count;
             return new
             {

@@ -28,6 +28,18 @@ public class CatalogStoreTests
     }
 
     [Fact]
+    public void Search_folds_accented_letters_of_either_case_on_both_sides()
+    {
+        var store = NewStore();
+        store.UpsertProducts([Product(1, "CAFÉ ÑANDÚ ORGÁNICO 500 g"), Product(2, "Cafe molido")]);
+        store.ReplaceCustomers([new CatalogCustomer(7, "C7", "JOSÉ MUÑOZ PEÑA", null, "N", "05", "T7", 1, false)]);
+
+        Assert.Equal([1], store.SearchProducts("café", 5).Select(p => p.ProductId));
+        Assert.Equal([1], store.SearchProducts("CAFÉ ÑANDÚ ORGÁNICO 500 g", 5).Select(p => p.ProductId));
+        Assert.Equal([7], store.SearchCustomers("muñoz", 5).Select(c => c.CustomerId));
+    }
+
+    [Fact]
     public void Sync_log_pages_newest_first_with_a_cursor_until_the_last_page()
     {
         var store = NewStore();

@@ -67,9 +67,12 @@ public class DiagnosticsTests
     public async Task Status_counts_the_outbox_and_check_update_stages_the_feeds_newer_version_held_by_it()
     {
         await using var agent = await AgentProcess.StartAsync(args: Settings);
+        var answering = DateTime.UtcNow;
         await DeadLetterAsync(agent);
 
         var status = await agent.GetJsonAsync("/v1/diagnostics/status");
+        // Uptime counts from the process start, before the agent first answered.
+        Assert.True(status.GetProperty("startedAtUtc").GetDateTime() < answering);
         Assert.Equal(1, status.GetProperty("update").GetProperty("outboxPending").GetInt32());
         Assert.True(status.GetProperty("logRowCount").GetInt64() > 0);
 

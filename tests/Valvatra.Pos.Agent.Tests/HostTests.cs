@@ -60,6 +60,28 @@ public class HostTests
         Assert.Equal(HttpStatusCode.Conflict, status);
     }
 
+    [Fact]
+    public async Task A_missing_body_reads_as_null_and_an_unreadable_one_is_the_capabilitys_invalid_request()
+    {
+        await using var agent = await AgentProcess.StartAsync();
+
+        var search = await agent.Http.GetAsync("/v1/offline-sync/search-products");
+        Assert.Equal(HttpStatusCode.OK, search.StatusCode);
+
+        foreach (var (path, body) in new[]
+                 {
+                     ("/v1/sale/persist-sale", "{\"clientReference\":\"not-a-guid\"}"),
+                     ("/v1/offline-sync/search-products", "[1,2]"),
+                     ("/v1/offline-sync/search-products", "hola"),
+                 })
+        {
+            var response = await agent.Http.PostAsync(path, new StringContent(body, System.Text.Encoding.UTF8, "application/json"));
+            Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
+            var error = JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement;
+            Assert.Equal(path.Split('/')[2] + ".invalid_request", error.GetProperty("code").GetString());
+        }
+    }
+
     [Theory]
     [InlineData("sale.invalid_request", 400)]
     [InlineData("offline-sync.job_not_found", 404)]

@@ -16,6 +16,10 @@ public sealed class PaymentTerminalFixture : IAsyncLifetime
     private Process? _pinPad, _xvfb;
     public AgentProcess Agent { get; private set; } = null!;
     public string[] Keys { get; } = [RandomHex(), RandomHex()];
+    public int PinPadPort { get; private set; }
+
+    /// <summary>What the PinPad stand-in printed: one line per operation it answered.</summary>
+    public System.Collections.Concurrent.ConcurrentQueue<string> PinPadLog { get; } = new();
 
     public static string RandomHex() => Convert.ToHexString(RandomNumberGenerator.GetBytes(8));
 
@@ -37,14 +41,17 @@ public sealed class PaymentTerminalFixture : IAsyncLifetime
         var state = Directory.CreateTempSubdirectory("agent-pay-").FullName;
         var settings = Path.Combine(state, "pinpad.json");
         await File.WriteAllTextAsync(settings, JsonSerializer.Serialize(new { fixedData = Keys[0], rightKey = Keys[1] }));
-        var port = FreePort();
+        var port = PinPadPort = FreePort();
         var configuration = new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name;
         var pinPad = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
         foreach (var a in new[] { Path.Combine(AgentProcess.RepoRoot, "stubs", "PinPad", "bin", configuration, "net10.0", "PinPad.dll"), "--port", $"{port}", "--settings", settings })
             pinPad.ArgumentList.Add(a);
         _pinPad = Process.Start(pinPad)!;
         await _pinPad.StandardOutput.ReadLineAsync();
-        _ = _pinPad.StandardOutput.ReadToEndAsync();
+        _ = Task.Run(async () =>
+        {
+            while (await _pinPad.StandardOutput.ReadLineAsync() is { } line) PinPadLog.Enqueue(line);
+        });
 
         Agent = await AgentProcess.StartAsync("ENROLL-1001", state, [.. Settings(port, "Development")]);
     }
@@ -257,10 +264,11 @@ public sealed class PaymentTerminalTests(PaymentTerminalFixture fixture) : IClas
     }
 
     [Fact]
-    public async Task Simulate_is_refused_in_Production()
+    public async Task Simulate_is_refused_in_Production_and_never_reaches_the_real_PinPad_or_lot()
     {
         await using var production = await AgentProcess.StartAsync("ENROLL-1001", null,
-            [.. fixture.Settings(PaymentTerminalFixture.FreePort(), "Production")]);
+            [.. fixture.Settings(fixture.PinPadPort, "Production"), "--PaymentTerminal:BatchReconciler:IntervalSeconds=1"]);
+        var logged = fixture.PinPadLog.Count;
         var (_, body) = await production.PostAsync("/v1/payment-terminal/startCharge", Charge(23m, "MID1", simulate: true));
         var job = await production.GetJsonAsync($"/v1/payment-terminal/jobStatus?jobId={body.GetProperty("jobId").GetString()}");
         for (var i = 0; i < 100 && job.GetProperty("state").GetString() is "Pending" or "Running"; i++)
@@ -271,5 +279,15 @@ public sealed class PaymentTerminalTests(PaymentTerminalFixture fixture) : IClas
 
         Assert.Equal("Failed", job.GetProperty("state").GetString());
         Assert.Equal("NotSent", Result(job, "outcome"));
+
+        // A refused simulated direct charge is uncertain: the reconciler compensates it on the simulator too.
+        await production.PostAsync("/v1/payment-terminal/startCharge", Charge(24m, "MID2", simulate: true));
+        // A refused simulated close leaves the real lot open: the batch reconciler has nothing to close.
+        await production.PostAsync("/v1/payment-terminal/initBatch", new { mid = "MID2", tid = "TID2" });
+        var (_, close) = await production.PostAsync("/v1/payment-terminal/batchControl", new { mid = "MID2", tid = "TID2", confirmed = true, simulate = true });
+        Assert.Equal("failed", close.GetProperty("outcome").GetString());
+
+        await Task.Delay(4000);
+        Assert.Empty(fixture.PinPadLog.Skip(logged));
     }
 }

@@ -21,7 +21,7 @@ public class PrintingTests(PrintingAgent fixture) : IClassFixture<PrintingAgent>
 
     [Theory]
     [InlineData(1, "sale-receipt")]
-    public async Task Print_document_renders_through_001_then_reports_no_printer(int version, string documentType)
+    public async Task Print_document_reports_no_printer_before_it_renders(int version, string documentType)
     {
         var (status, body) = await _agent.PostAsync($"/v{version}/printing/print-document",
             new { contractVersion = 1, documentType, model = Sample(documentType) });
@@ -29,11 +29,11 @@ public class PrintingTests(PrintingAgent fixture) : IClassFixture<PrintingAgent>
         Assert.Equal("printing.no_printer", body.GetProperty("code").GetString());
         Assert.True(body.GetProperty("retryable").GetBoolean());
 
-        // The model is read and rendered before the printer is asked for: a broken one is refused as such.
+        // The printer is asked for before the model is rendered: a broken model gets the same answer.
         var (bad, error) = await _agent.PostAsync($"/v{version}/printing/print-document",
             new { contractVersion = 1, documentType, model = new { lines = "x", labels = "x" } });
-        Assert.Equal(HttpStatusCode.BadRequest, bad);
-        Assert.Equal("printing.invalid_request", error.GetProperty("code").GetString());
+        Assert.Equal(HttpStatusCode.UnprocessableEntity, bad);
+        Assert.Equal("printing.no_printer", error.GetProperty("code").GetString());
     }
 
     [Fact]

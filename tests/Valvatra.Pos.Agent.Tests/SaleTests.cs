@@ -127,6 +127,13 @@ public class SaleTests(SaleAgent fixture) : IClassFixture<SaleAgent>
         Assert.Equal("Committed", committed.GetProperty("state").GetString());
         var (missing, _) = await Agent.PostAsync("/v1/sale/commit-number", new { clientReference = Guid.NewGuid() });
         Assert.Equal(HttpStatusCode.NotFound, missing);
+
+        // The released reference taken again holds a new number, Pending, and its sale keeps that number.
+        var (_, again) = await Agent.PostAsync("/v1/sale/assign-number", new { clientReference = last, sessionClientReference = session });
+        Assert.Equal("Pending", again.GetProperty("state").GetString());
+        Assert.NotEqual(assigned.GetProperty("documentNumber").GetString(), again.GetProperty("documentNumber").GetString());
+        var (_, sold) = await Agent.PostAsync("/v1/sale/persist-sale", Sale(last, session));
+        Assert.Equal(again.GetProperty("documentNumber").GetString(), sold.GetProperty("documentNumber").GetString());
     }
 
     [Fact]

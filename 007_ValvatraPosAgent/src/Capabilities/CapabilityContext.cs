@@ -1,5 +1,7 @@
+using System.Text.Json;
 using System.Threading;
 using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Http.Features;
 
 namespace Valvatra.Pos.Agent.Capabilities;
 
@@ -13,9 +15,23 @@ public sealed class CapabilityContext
     public string? IdempotencyKey { get; init; }
 
     /// <summary>
-    /// This reads the request body stream, so call it once per request. A JSON null body yields
-    /// null.
+    /// This reads the request body stream, so call it once per request. A JSON null body, or no
+    /// body at all, yields null; a body that cannot be read as T is the capability's invalid_request.
     /// </summary>
-    public ValueTask<T?> ReadBodyAsync<T>(CancellationToken cancellationToken = default) =>
-        Http.Request.ReadFromJsonAsync<T>(cancellationToken);
+    public async ValueTask<T?> ReadBodyAsync<T>(CancellationToken cancellationToken = default)
+    {
+        if (Http.Request.ContentLength == 0 || Http.Features.Get<IHttpRequestBodyDetectionFeature>()?.CanHaveBody == false)
+        {
+            return default;
+        }
+
+        try
+        {
+            return await Http.Request.ReadFromJsonAsync<T>(cancellationToken);
+        }
+        catch (Exception ex) when (ex is JsonException or InvalidOperationException)
+        {
+            throw new CapabilityException($"{Capability}.invalid_request", "El cuerpo de la solicitud no es un JSON válido para esta operación.");
+        }
+    }
 }

@@ -40,6 +40,7 @@ public interface IJobRegistry
     Task MarkCompensatedAsync(string jobId, string consumeState, CancellationToken cancellationToken = default);
     Task<IReadOnlyList<CapabilityJob>> GetUnconsumedSucceededAsync(DateTime thresholdUtc, CancellationToken cancellationToken = default);
     Task<IReadOnlyList<CapabilityJob>> GetUncompensatedFailedChargesAsync(CancellationToken cancellationToken = default);
+    Task<bool> IsSimulatedChargeAsync(string jobId, CancellationToken cancellationToken = default);
     Task<int> RecoverOrphansAsync(CancellationToken cancellationToken = default);
     Task<int> ReclaimStaleRunningAsync(DateTime thresholdUtc, CancellationToken cancellationToken = default);
     Task TouchRunningAsync(string jobId, CancellationToken cancellationToken = default);

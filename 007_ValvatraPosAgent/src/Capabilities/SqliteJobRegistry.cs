@@ -431,6 +431,16 @@ public sealed class SqliteJobRegistry : IJobRegistry
         return Task.FromResult<IReadOnlyList<CapabilityJob>>(rows);
     }
 
+    /// <summary>Whether the charge was asked simulated: its stored request says Simulate true.</summary>
+    public Task<bool> IsSimulatedChargeAsync(string jobId, CancellationToken cancellationToken = default)
+    {
+        using var connection = Open();
+        using var command = connection.CreateCommand();
+        command.CommandText = "SELECT json_extract(RequestJson, '$.Simulate') FROM CapabilityJobs WHERE JobId = $jobId;";
+        command.Parameters.AddWithValue("$jobId", jobId);
+        return Task.FromResult(command.ExecuteScalar() is long simulate && simulate == 1);
+    }
+
     // Cierra como fallidos los jobs que quedaron en curso o pendientes cuando el agente se detuvo.
     public Task<int> RecoverOrphansAsync(CancellationToken cancellationToken = default)
     {

@@ -1,3 +1,4 @@
+using Microsoft.Extensions.Hosting.WindowsServices;
 using Valvatra.Pos.Agent.Capabilities;
 using Valvatra.Pos.Agent.Capabilities.Diagnostics;
 using Valvatra.Pos.Agent.Update;
@@ -24,8 +25,7 @@ public static class DiagnosticsRegistration
         services.AddSingleton(new UpdateRuntimeContext(
             CurrentVersion: typeof(DiagnosticsRegistration).Assembly.GetName().Version ?? new Version(0, 0),
             InstallDir: AppContext.BaseDirectory,
-            // A Windows service runs without an interactive session.
-            IsServiceHosted: OperatingSystem.IsWindows() && !Environment.UserInteractive,
+            IsServiceHosted: WindowsServiceHelpers.IsWindowsService(),
             StagingRoot: Path.Combine(stateRoot, "updates")));
         services.AddHttpClient<IUpdateFeed, HttpUpdateFeed>(http => http.Timeout = TimeSpan.FromMinutes(5));
         services.AddSingleton<IUpdateStatusTracker, InMemoryUpdateStatusTracker>();

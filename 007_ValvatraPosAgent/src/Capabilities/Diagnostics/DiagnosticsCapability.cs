@@ -22,7 +22,7 @@ public sealed class DiagnosticsCapability : IPosCapabilityModule
     private const int Version1 = 1;
 
     /// <summary>Instante de arranque del proceso, testigo para el uptime.</summary>
-    private static readonly DateTime ProcessStartedAtUtc = DateTime.UtcNow;
+    private static readonly DateTime ProcessStartedAtUtc = System.Diagnostics.Process.GetCurrentProcess().StartTime.ToUniversalTime();
 
     private const int MaxIngestBatch = 200;
     private const int MaxMessageLength = 4000;

@@ -417,6 +417,9 @@ ON CONFLICT (CacheKey) DO UPDATE SET Json = excluded.Json, UpdatedAtUtc = exclud
     {
         var connection = new SqliteConnection(_connectionString);
         connection.Open();
+        // SQLite's own lower() folds ASCII only; the searches fold the term with .NET, so the
+        // columns are folded the same way (CAFÉ → café).
+        connection.CreateFunction("lower", (string? value) => value?.ToLowerInvariant(), isDeterministic: true);
         using var busyTimeout = connection.CreateCommand();
         busyTimeout.CommandText = "PRAGMA busy_timeout = 5000;";
         busyTimeout.ExecuteNonQuery();

@@ -18,7 +18,8 @@ public sealed partial class CardBatchService
     /// <summary>
     /// Cierra el lote abierto del terminal. Con cobros sin resolver en el lote exige
     /// <paramref name="confirmed"/>; aprobado, abre el lote siguiente y marca esos cobros
-    /// SETTLED_NO_DOC; si no, el lote queda PENDING_SETTLE para el reconciliador.
+    /// SETTLED_NO_DOC; si no, el lote queda PENDING_SETTLE para el reconciliador. Simulado, no
+    /// escribe nada.
     /// </summary>
     public async Task<CardBatchSettleResult> SettleAsync(
         string mid, string tid, bool simulate, bool confirmed = false, CancellationToken cancellationToken = default)
@@ -52,6 +53,13 @@ public sealed partial class CardBatchService
             BatchControlResult result = await terminal.BatchControlAsync(
                 new BatchControlRequest(mid, tid, lote.ToString(System.Globalization.CultureInfo.InvariantCulture), simulate, confirmed),
                 cancellationToken);
+
+            // Un cierre simulado no toca el lote real ni sus cobros.
+            if (simulate)
+            {
+                return new CardBatchSettleResult(result.Outcome == CardOutcome.Approved ? "settled" : "failed",
+                    lote, result.ResponseCode, result.ResponseMessage, unresolved);
+            }
 
             if (result.Outcome != CardOutcome.Approved)
             {

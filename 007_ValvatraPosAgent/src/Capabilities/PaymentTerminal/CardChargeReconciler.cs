@@ -65,8 +65,9 @@ public sealed class CardChargeReconciler(
                 continue;
             }
 
-            // El pedido original no se guarda en el job: la compensación va por el terminal real.
-            var result = await compensation.CompensateAsync(charge, CompensationIntent.Fortuitous, simulate: false, cancellationToken);
+            // La compensación va por el mismo terminal (real o simulado) que el pedido del cobro.
+            var simulate = await jobs.IsSimulatedChargeAsync(charge.JobId, cancellationToken);
+            var result = await compensation.CompensateAsync(charge, CompensationIntent.Fortuitous, simulate, cancellationToken);
             logger.LogInformation("[payment-terminal] cobro incierto {JobId}: compensación {Outcome}.", charge.JobId, result.Outcome);
         }
     }

@@ -306,11 +306,6 @@ public sealed class PrintingCapabilityModule : IPosCapabilityModule
                 retryable: false);
         }
 
-        var options = request.Options ?? new ReceiptRenderOptions();
-        // Every page is rendered before anything is sent, so an unknown type or unreadable model
-        // fails without partial output.
-        var pages = RenderDocument(request.DocumentType, request.Model, options);
-
         // Availability comes from the image printer. The resolver is consulted only for a readable
         // reason, and the error is retryable because a printer may be installed or selected later.
         if (!_imagePrinter.IsAvailable)
@@ -320,6 +315,11 @@ public sealed class PrintingCapabilityModule : IPosCapabilityModule
                 _resolver.Resolve().Reason ?? "No hay una impresora disponible en el equipo.",
                 retryable: true);
         }
+
+        var options = request.Options ?? new ReceiptRenderOptions();
+        // Every page is rendered before anything is sent, so an unknown type or unreadable model
+        // fails without partial output.
+        var pages = RenderDocument(request.DocumentType, request.Model, options);
 
         await _imagePrinter.PrintImagesAsync(pages, "VALVATRA POS - " + request.DocumentType, cancellationToken)
             .ConfigureAwait(false);

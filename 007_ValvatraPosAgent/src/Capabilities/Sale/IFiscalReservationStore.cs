@@ -8,7 +8,7 @@ public interface IFiscalReservationStore
     /// <summary>Reserva guardada del clientReference; null si no hay.</summary>
     FiscalReservation? Get(string clientReference);
 
-    /// <summary>Inserta la reserva de un clientReference si no existe ya y la devuelve.</summary>
+    /// <summary>Inserta la reserva de un clientReference si no existe ya (una liberada toma el número nuevo) y la devuelve.</summary>
     FiscalReservation Insert(string clientReference, string sessionClientReference, int sequential,
         string documentNumber, string accessKey, DateTime nowUtc);
 

@@ -5,7 +5,9 @@ namespace Valvatra.Pos.Agent.Capabilities.Sale;
 
 /// <summary>
 /// Local fiscal reservations keyed by ClientReference (PosFiscalReservations). Insert is a no-op
-/// when the reference already holds a row: the stored reservation is returned unchanged.
+/// when the reference already holds a row: the stored reservation is returned unchanged. A
+/// Released row taken again gets the new number, key and state Pending, so every number drawn
+/// from the block is recorded.
 /// </summary>
 public sealed class SqliteFiscalReservationStore : IFiscalReservationStore
 {
@@ -71,8 +73,13 @@ public sealed class SqliteFiscalReservationStore : IFiscalReservationStore
             using var conn = Open();
             using var cmd = conn.CreateCommand();
             cmd.CommandText = """
-            INSERT OR IGNORE INTO PosFiscalReservations (ClientReference, SessionClientReference, Sequential, DocumentNumber, AccessKey, State, CreatedAtUtc)
-            VALUES ($ref, $sref, $seq, $doc, $key, $state, $now);
+            INSERT INTO PosFiscalReservations (ClientReference, SessionClientReference, Sequential, DocumentNumber, AccessKey, State, CreatedAtUtc)
+            VALUES ($ref, $sref, $seq, $doc, $key, $state, $now)
+            ON CONFLICT (ClientReference) DO UPDATE SET
+                SessionClientReference = excluded.SessionClientReference, Sequential = excluded.Sequential,
+                DocumentNumber = excluded.DocumentNumber, AccessKey = excluded.AccessKey, State = excluded.State,
+                CreatedAtUtc = excluded.CreatedAtUtc, SettledAtUtc = NULL
+            WHERE PosFiscalReservations.State = $released;
             """;
             cmd.Parameters.AddWithValue("$ref", clientReference);
             cmd.Parameters.AddWithValue("$sref", sessionClientReference);
@@ -80,6 +87,7 @@ public sealed class SqliteFiscalReservationStore : IFiscalReservationStore
             cmd.Parameters.AddWithValue("$doc", documentNumber);
             cmd.Parameters.AddWithValue("$key", accessKey);
             cmd.Parameters.AddWithValue("$state", FiscalReservationStates.Pending);
+            cmd.Parameters.AddWithValue("$released", FiscalReservationStates.Released);
             cmd.Parameters.AddWithValue("$now", nowUtc.ToString("O"));
             cmd.ExecuteNonQuery();
             return Get(clientReference)!;
