@@ -11,7 +11,7 @@ using Valvatra.Pos.Agent.Update;
 var builder = WebApplication.CreateBuilder(args);
 // Under the Windows service manager the agent runs as the installed service; elsewhere this does nothing.
 builder.Host.UseWindowsService(o => o.ServiceName =
-    builder.Configuration.GetSection(AgentUpdateOptions.SectionName).Get<AgentUpdateOptions>()?.ServiceName ?? new AgentUpdateOptions().ServiceName);
+    builder.Configuration[$"{AgentUpdateOptions.SectionName}:ServiceName"] ?? new AgentUpdateOptions().ServiceName);
 
 var port = builder.Configuration.GetValue<int?>("Agent:Port") ?? LocalContract.DefaultWellKnownPort;
 builder.WebHost.UseUrls($"http://127.0.0.1:{port}");
