@@ -35,9 +35,11 @@ public sealed class AdditionalFieldTests
             Def("RPX", "HEADER", "Motivo", "STATIC", "otro tipo", 3, docType: "04"),
             Def("LEGACY", "HEADER", "Email XML", "PAYLOAD_FIELD", "BillingInformation/BillingEmail", 4),
             Def("ALL", "DETAIL", "Peso", "PRODUCT_FIELD", "Weight", 2),
+            Def("RPX", "HEADER", "Fecha", "PAYLOAD_FIELD", "Headers.IssueDate", 5),
+            Def("RPX", "HEADER", "Total", "PAYLOAD_FIELD", "Headers.Total", 6),
         };
         const string payload = """
-            {"Headers":{"BillingInformation":{"BillingEmail":"a@b.ec"}},
+            {"Headers":{"BillingInformation":{"BillingEmail":"a@b.ec"},"IssueDate":"2026-03-05T10:30:00","Total":12.5},
              "Details":[{"ProductCode":"P1","Lot":"L-1"},{"ProductCode":"P2"}]}
             """;
 
@@ -45,7 +47,7 @@ public sealed class AdditionalFieldTests
         var info = AdditionalFieldResolver.Resolve(selected, "rpx", payload, AdditionalFieldResolver.NumberLines(["P2", "P1"]),
             new Dictionary<string, ProductFieldValues> { ["P1"] = new("P1", "", "", 0.92m, "", "") }, Evaluators);
 
-        Assert.Equal("Canal=Tienda | Email=a@b.ec || 2: Lote=L-1, Peso=0.92", Show(info));
+        Assert.Equal("Canal=Tienda | Email=a@b.ec | Fecha=2026-03-05T10:30:00 | Total=12.5 || 2: Lote=L-1, Peso=0.92", Show(info));
         Assert.Equal(["Lote", "Peso"], info.LineFieldNames);
     }
 

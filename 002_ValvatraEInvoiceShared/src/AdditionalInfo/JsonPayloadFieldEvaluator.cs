@@ -1,3 +1,5 @@
+using System.Globalization;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 namespace Valvatra.EInvoice.Shared.AdditionalInfo;
@@ -30,7 +32,8 @@ public sealed class JsonPayloadFieldEvaluator : IPayloadFieldEvaluator
         {
             // The payload is parsed again on every call. A root that is not a JSON object throws
             // here and ends as null.
-            var root = JObject.Parse(sourcePayload);
+            using var reader = new JsonTextReader(new StringReader(sourcePayload)) { DateParseHandling = DateParseHandling.None };
+            var root = JObject.Load(reader);
             // A HEADER field scopes at the payload root; a DETAIL field at its line object.
             var scope = line == null ? root : FindLineNode(root, line.Sku);
             if (scope == null)
@@ -45,7 +48,9 @@ public sealed class JsonPayloadFieldEvaluator : IPayloadFieldEvaluator
             // "" and the resolver drops it.
             return node == null || node.Type is JTokenType.Null or JTokenType.Undefined
                 ? null
-                : node.ToString();
+                : node is JValue value
+                    ? Convert.ToString(value.Value, CultureInfo.InvariantCulture)
+                    : node.ToString();
         }
         catch
         {
