@@ -15,10 +15,14 @@ public sealed class UtcDateTimeConverter : JsonConverter<DateTime>
     /// Read does not call ToUtc. An offset-less string comes back with Kind Unspecified.
     /// </summary>
     public override DateTime Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
-        => reader.GetDateTime();
+        => FromWire(reader.GetDateTime());
 
     public override void Write(Utf8JsonWriter writer, DateTime value, JsonSerializerOptions options)
         => writer.WriteStringValue(ToUtc(value));
+
+    /// <summary>An offset instant, which GetDateTime returns as Local, is brought back to Utc.</summary>
+    internal static DateTime FromWire(DateTime value)
+        => value.Kind == DateTimeKind.Local ? value.ToUniversalTime() : value;
 
     /// <summary>
     /// Unspecified is relabelled, not shifted: 10:00 Unspecified is written as 10:00Z. Local is
@@ -39,7 +43,7 @@ public sealed class NullableUtcDateTimeConverter : JsonConverter<DateTime?>
     /// A null token must be handled before GetDateTime, which throws on a null token.
     /// </summary>
     public override DateTime? Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
-        => reader.TokenType == JsonTokenType.Null ? null : reader.GetDateTime();
+        => reader.TokenType == JsonTokenType.Null ? null : UtcDateTimeConverter.FromWire(reader.GetDateTime());
 
     public override void Write(Utf8JsonWriter writer, DateTime? value, JsonSerializerOptions options)
     {
