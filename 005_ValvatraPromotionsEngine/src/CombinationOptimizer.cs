@@ -286,7 +286,7 @@ public class CombinationOptimizer
         {
             // A product named in ClaimedUnits ignores its AffectedLines. Every other product sums
             // its AffectedQuantity across lines.
-            if (benefit.ClaimedUnits.Count > 0 && claims.ContainsKey(line.ProductId))
+            if (benefit.ClaimedUnits.Count > 0 && benefit.ClaimedUnits.ContainsKey(line.ProductId))
                 continue;
             claims[line.ProductId] = claims.GetValueOrDefault(line.ProductId) + line.AffectedQuantity;
         }
