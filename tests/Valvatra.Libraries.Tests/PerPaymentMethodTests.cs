@@ -19,8 +19,8 @@ public sealed class PerPaymentMethodTests
             Task.FromResult(prices.Where(p => productIds.Contains(p.ProductId)).ToDictionary(p => p.ProductId));
 
         public Task<List<Promotion>> LoadEligibleAsync(int companyId, PromotionEligibilityQuery query, CancellationToken ct = default) =>
-            Task.FromResult(promotions.Where(p => query.CandidatePaymentMethodIds.Any(id =>
-                PromotionEligibility.IsEligible(p, query with { PaymentMethodId = id }))).ToList());
+            Task.FromResult(promotions.Where(p => query.CandidatePaymentMethodIds is null ? PromotionEligibility.IsEligible(p, query)
+                : query.CandidatePaymentMethodIds.Any(id => PromotionEligibility.IsEligible(p, query with { PaymentMethodId = id }))).ToList());
 
         public Task<List<Promotion>> LoadByIdsAsync(int companyId, IReadOnlyCollection<int> promotionIds, CancellationToken ct = default) => Task.FromResult(new List<Promotion>());
         public Task<int?> ResolveCustomerIdAsync(int companyId, string identificationNumber, CancellationToken ct = default) => Task.FromResult<int?>(null);
@@ -58,5 +58,29 @@ public sealed class PerPaymentMethodTests
         Assert.Null(result.Methods[0].AppliedPromotionName);
         Assert.Equal(new Dictionary<int, decimal> { [1] = 2m, [2] = 1m }, result.Methods[1].DiscountByProduct);
         Assert.Equal("P2", result.Methods[1].AppliedPromotionName);
+    }
+
+    [Fact]
+    public async Task A_combo_counts_a_product_scanned_on_two_lines()
+    {
+        var combo = new Promotion
+        {
+            PromotionId = 1, PromotionName = "Combo", PromotionType = PromotionTypes.Combo, IsExclusive = false,
+            ValidFrom = new DateOnly(2025, 1, 1), IsActive = true, Status = PromotionStatuses.Approved,
+            Combo = new PromotionCombo { PricingMode = PromotionComboPricingModes.Fixed, FixedPrice = 20m,
+                Components = [new PromotionComboDetail { ProductId = 1, Quantity = 2 }, new PromotionComboDetail { ProductId = 2, Quantity = 1 }] },
+        };
+        var sources = new Sources([new ResolvedPrice { ProductId = 1, BasePrice = 10m }, new ResolvedPrice { ProductId = 2, BasePrice = 6m }], [combo]);
+        var engine = new BenefitResolutionEngine(sources, sources, sources, new CombinationOptimizer(), new NearMissDetector(), [new ComboEvaluator()]);
+        var request = new SimulateRequest
+        {
+            OperationPointId = 10, TransactionDate = new DateOnly(2025, 3, 14), TransactionTime = new TimeOnly(12, 0),
+            Lines = [new() { ProductId = 1, UnitOfMeasureId = 1, Quantity = 1 }, new() { ProductId = 2, UnitOfMeasureId = 1, Quantity = 1 },
+                new() { ProductId = 1, UnitOfMeasureId = 1, Quantity = 1 }],
+        };
+
+        var result = await engine.SimulateAsync(1, request);
+
+        Assert.Equal(26m - 20m, result.Totals.TotalDiscount);
     }
 }

@@ -47,8 +47,8 @@ public class ComboEvaluator : IBenefitEvaluator
         var linesByProduct = new Dictionary<int, TicketLine>();
         foreach (var line in eligibleLines.Where(l => !l.IsRewardLine))
         {
-            // Only the first line per ProductId is kept; a second line for the same product does
-            // not add to its quantity.
+            // Only the first line per ProductId is kept; quantities of all lines for the same
+            // product are summed when counting combos.
             linesByProduct.TryAdd(line.ProductId, line);
         }
 
@@ -69,7 +69,10 @@ public class ComboEvaluator : IBenefitEvaluator
 
             // Integer combos this component supports, e.g. 5 units with 2 required gives
             // floor(2.5) = 2. A component Quantity of zero would divide by zero.
-            var combosDeEsteComponente = (int)Math.Floor(line.Quantity / comp.Quantity);
+            var totalQuantity = eligibleLines
+                .Where(l => !l.IsRewardLine && l.ProductId == comp.ProductId)
+                .Sum(l => l.Quantity);
+            var combosDeEsteComponente = (int)Math.Floor(totalQuantity / comp.Quantity);
             combosCompletos = Math.Min(combosCompletos, combosDeEsteComponente);
             matchedComponents.Add((comp, line));
         }
