@@ -48,9 +48,10 @@ public class QuantityOfferEvaluator : IBenefitEvaluator
 
         // Registrar las unidades reclamadas por los sets completos
         var claimUnitsLeft = setUnitsTotal;
-        // Claims follow matchedLines order and stop once the set units are covered; a ProductId on
+        // Claims follow matchedLines order (cheapest first when the benefit is on the same lines) and
+        // stop once the set units are covered; a ProductId on
         // several lines accumulates into one entry.
-        foreach (var line in matchedLines)
+        foreach (var line in promotion.BenefitScopes.Count == 0 ? matchedLines.OrderBy(l => l.BasePrice).AsEnumerable() : matchedLines)
         {
             if (claimUnitsLeft <= 0) break;
             var units = Math.Min(claimUnitsLeft, line.Quantity);
@@ -129,7 +130,7 @@ public class QuantityOfferEvaluator : IBenefitEvaluator
                 decimal discountPerUnit = bs.DiscountType switch
                 {
                     "PERCENT"       => benefitLine.BasePrice * (bs.DiscountValue / 100m),
-                    "FIXED_AMOUNT"  => bs.DiscountValue,
+                    "FIXED_AMOUNT"  => Math.Min(bs.DiscountValue, benefitLine.BasePrice),
                     "TARGET_PRICE"  => Math.Max(0m, benefitLine.BasePrice - bs.DiscountValue),
                     _               => 0m
                 };
