@@ -153,11 +153,18 @@ internal sealed class RealOperations : IBridgeOperations
         finally
         {
             // Cierre garantizado aun si la operación falla.
-            await _sta.InvokeAsync(() =>
+            try
             {
-                gateway.Disconnect();
-                return true;
-            }).ConfigureAwait(false);
+                await _sta.InvokeAsync(() =>
+                {
+                    gateway.Disconnect();
+                    return true;
+                }).ConfigureAwait(false);
+            }
+            catch (Exception ex)
+            {
+                Console.Error.WriteLine("[bridge] no se pudo desconectar del PinPad: " + ex.Message);
+            }
         }
 
         return result;
