@@ -18,6 +18,7 @@ internal sealed class BridgeServer
     private readonly IBridgeOperations _operations;
     private JsonRpc _rpc = null!;
     private int _busy;
+    private Task _inFlight = Task.CompletedTask;
     private readonly TaskCompletionSource<bool> _shutdown = new(TaskCreationOptions.RunContinuationsAsynchronously);
 
     public BridgeServer(IBridgeOperations operations) => _operations = operations;
@@ -36,6 +37,9 @@ internal sealed class BridgeServer
         // Ends on either the peer closing the stream or an explicit shutdown call, whichever comes
         // first.
         await Task.WhenAny(_rpc.Completion, _shutdown.Task).ConfigureAwait(false);
+        // On shutdown, an operation already on the PinPad is allowed to finish before closing.
+        if (_shutdown.Task.IsCompleted)
+            await Task.WhenAny(_rpc.Completion, Volatile.Read(ref _inFlight)).ConfigureAwait(false);
         _rpc.Dispose();
     }
 
@@ -91,6 +95,8 @@ internal sealed class BridgeServer
         if (Interlocked.CompareExchange(ref _busy, 1, 0) != 0)
             throw Error(-32003, "El PinPad está procesando otra operación.");
 
+        var done = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+        Volatile.Write(ref _inFlight, done.Task);
         try
         {
             // The callback sends a "dispatched" notification; RealOperations calls it right before
@@ -117,6 +123,7 @@ internal sealed class BridgeServer
             // Cleared in finally so a failed or thrown operation never leaves the PinPad marked
             // busy.
             Volatile.Write(ref _busy, 0);
+            done.TrySetResult(true);
         }
     }
 
