@@ -227,7 +227,7 @@ public sealed class CompensationService : ICompensationService
             // The job is recorded as Failed with a capability error before rethrowing.
             var error = new CapabilityError("payment-terminal.process_error",
                 "Falló la compensación del cobro.", Retryable: true, Details: null);
-            await _jobs.UpdateAsync(compJob.JobId, JobState.Failed, null, error, cancellationToken);
+            await _jobs.UpdateAsync(compJob.JobId, JobState.Failed, null, error, CancellationToken.None);
             _logger.LogError(ex, "Falló la compensación del cobro {JobId} ({Mid}/{Tid}).",
                 chargeJob.JobId, chargeJob.Mid, chargeJob.Tid);
             throw;
@@ -236,7 +236,7 @@ public sealed class CompensationService : ICompensationService
         // Not sent: leave the compensation job Pending so a later intent can retry.
         if (consumeState == null)
         {
-            await _jobs.UpdateAsync(compJob.JobId, JobState.Pending, null, null, cancellationToken);
+            await _jobs.UpdateAsync(compJob.JobId, JobState.Pending, null, null, CancellationToken.None);
             _logger.LogInformation("Anulación del cobro {JobId} ({Mid}/{Tid}) no enviada al PinPad; se puede " +
                 "reintentar.", chargeJob.JobId, chargeJob.Mid, chargeJob.Tid);
             return result;
@@ -244,8 +244,8 @@ public sealed class CompensationService : ICompensationService
 
         // Reached by approved results and by needs_manual_void results, which also carry a consume
         // state. The latter stay open to a later Void intent through the replay branch.
-        await _jobs.UpdateAsync(compJob.JobId, JobState.Succeeded, result, null, cancellationToken);
-        await _jobs.MarkCompensatedAsync(chargeJob.JobId, consumeState, cancellationToken);
+        await _jobs.UpdateAsync(compJob.JobId, JobState.Succeeded, result, null, CancellationToken.None);
+        await _jobs.MarkCompensatedAsync(chargeJob.JobId, consumeState, CancellationToken.None);
 
         _logger.LogInformation("Compensación {Outcome} ({Type}) del cobro {JobId} ({Mid}/{Tid}).",
             result.Outcome, result.CompensationType, chargeJob.JobId, chargeJob.Mid, chargeJob.Tid);
