@@ -135,7 +135,7 @@ public sealed class CreditNoteVoidService : ICreditNoteVoidService
             // with this reference then stop at the Failed check instead of retrying.
             var error = new CapabilityError("payment-terminal.process_error",
                 "Falló la anulación (03) de la Nota de Crédito.", Retryable: true, Details: null);
-            await _jobs.UpdateAsync(anchor.JobId, JobState.Failed, null, error, cancellationToken);
+            await _jobs.UpdateAsync(anchor.JobId, JobState.Failed, null, error, CancellationToken.None);
             _logger.LogError(ex, "Falló la anulación de la N/C {Ref}.", request.VoidClientReference);
             throw;
         }
@@ -160,7 +160,7 @@ public sealed class CreditNoteVoidService : ICreditNoteVoidService
 
         // Approved and not-approved results both land on Succeeded, so either one is what later
         // replays return.
-        await _jobs.UpdateAsync(anchor.JobId, JobState.Succeeded, result, null, cancellationToken);
+        await _jobs.UpdateAsync(anchor.JobId, JobState.Succeeded, result, null, CancellationToken.None);
 
         _logger.LogInformation("Anulación de la N/C {Ref}: {Outcome}.", request.VoidClientReference, result.Outcome);
         return result;
