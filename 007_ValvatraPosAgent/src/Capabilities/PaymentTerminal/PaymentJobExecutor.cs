@@ -183,12 +183,12 @@ public sealed class PaymentJobExecutor : BackgroundService, IPaymentJobExecutor
             {
                 // The job is marked succeeded before the batch is sealed and before the event, so
                 // a reader of GET /charge can see success briefly without a batch.
-                await _jobs.UpdateAsync(work.JobId, JobState.Succeeded, result, error: null, cancellationToken);
+                await _jobs.UpdateAsync(work.JobId, JobState.Succeeded, result, error: null, CancellationToken.None);
                 if (loteBefore is { } stamped)
                 {
-                    await _jobs.SealChargeBatchAsync(work.JobId, stamped, cancellationToken);
+                    await _jobs.SealChargeBatchAsync(work.JobId, stamped, CancellationToken.None);
                 }
-                await progress("approved", result, cancellationToken);
+                await progress("approved", result, CancellationToken.None);
             }
             else
             {
@@ -285,10 +285,9 @@ public sealed class PaymentJobExecutor : BackgroundService, IPaymentJobExecutor
         try {
             return _registry.Resolve(mid, tid).AllowsUnattendedCompensation;
         } catch (CapabilityException) {
-            // A CapabilityException from Resolve allows automatic compensation, while any other
-            // exception sends the charge to the cashier; changing one without the other alters
-            // which failures get reversed.
-            return true;
+            // A CapabilityException from Resolve, like any other exception, sends the charge to
+            // the cashier; an unresolved terminal is never reversed automatically.
+            return false;
         } catch (Exception ex) {
             _logger.LogError(ex,
                 "[payment-terminal] no se pudo resolver el terminal {Mid}/{Tid}; el cobro incierto queda para el cajero.",
