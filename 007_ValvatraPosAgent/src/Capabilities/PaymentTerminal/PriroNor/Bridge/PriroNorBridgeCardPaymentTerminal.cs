@@ -236,10 +236,10 @@ public sealed class PriroNorBridgeCardPaymentTerminal : ICardPaymentTerminal, IA
         if (outcome.Result is { } result)
         {
           // A result the host returned despite an uncertain status keeps its card data, but its
-          // approval is never trusted: the outcome is forced to Error.
+          // approval is never trusted: the outcome is forced to Timeout or Uncertain.
           var uncertain = Map(result, code) with
           {
-            Outcome = CardOutcome.Error,
+            Outcome = outcome.TimedOut ? CardOutcome.Timeout : CardOutcome.Uncertain,
             ResponseMessage = UncertainMessage(kind, code, outcome.Detail)
           };
           return uncertain;
