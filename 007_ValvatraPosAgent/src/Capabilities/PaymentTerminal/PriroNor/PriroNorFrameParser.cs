@@ -71,11 +71,11 @@ public sealed class PriroNorFrameParser
     /// </summary>
     private static string StripEnvelope(string frame)
     {
-        // A frame of 36 characters or fewer is taken to have no security block, and only the
+        // A frame no longer than header plus body is taken to have no security block, and only the
         // header is dropped. A frame of 4 or fewer yields an empty body whose fields all read
         // blank. Longer frames always lose their last 32 characters: 368 characters gives
         // Substring(4, 332).
-        if (frame.Length <= PriroNorProtocol.HeaderLength + PriroNorProtocol.SecurityLength)
+        if (frame.Length <= PriroNorProtocol.HeaderLength + PriroNorResponseLayout.BodyLength)
             return frame.Length <= PriroNorProtocol.HeaderLength ? string.Empty : frame.Substring(PriroNorProtocol.HeaderLength);
 
         string body = frame;
