@@ -61,7 +61,15 @@ public sealed class PriroNor171FrameParser
             return Invalid("La respuesta no finaliza con ETX.");
         }
 
-        var encodedLength = PriroNor171Protocol.DecodeLength(frame[1], frame[2]);
+        int encodedLength;
+        try
+        {
+            encodedLength = PriroNor171Protocol.DecodeLength(frame[1], frame[2]);
+        }
+        catch (FormatException)
+        {
+            return Invalid("La longitud declarada de la respuesta es ilegible.");
+        }
         // STX + longitud(2) + cuerpo + ETX + LRC: el cuerpo debe ser exacto.
         if (encodedLength + 5 != frame.Length)
         {
@@ -176,7 +184,16 @@ public sealed class PriroNor171FrameParser
                 return fields;
             }
 
-            var dataLength = PriroNor171Protocol.DecodeLength(body[2], body[3]);
+            int dataLength;
+            try
+            {
+                dataLength = PriroNor171Protocol.DecodeLength(body[2], body[3]);
+            }
+            catch (FormatException)
+            {
+                error = $"El campo {fieldId} declara una longitud ilegible.";
+                return fields;
+            }
             var totalLength = 4 + dataLength;
             if (dataLength < 0 || totalLength > body.Length)
             {
