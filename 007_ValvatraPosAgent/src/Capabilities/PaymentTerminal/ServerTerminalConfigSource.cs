@@ -37,7 +37,8 @@ public sealed class ServerTerminalConfigSource : IServerTerminalConfigSource
             using var document = JsonDocument.Parse(raw);
             // A missing paymentTerminal, or one that is not an object, counts as absent config. It
             // is not the same as an empty device list.
-            if (!document.RootElement.TryGetProperty("paymentTerminal", out var payment)
+            if (document.RootElement.ValueKind != JsonValueKind.Object
+                || !document.RootElement.TryGetProperty("paymentTerminal", out var payment)
                 || payment.ValueKind != JsonValueKind.Object)
             {
                 return ServerTerminalSnapshot.Empty;
@@ -52,6 +53,11 @@ public sealed class ServerTerminalConfigSource : IServerTerminalConfigSource
             var terminals = new List<ServerTerminalConfig>();
             foreach (var device in devices.EnumerateArray())
             {
+                if (device.ValueKind != JsonValueKind.Object)
+                {
+                    continue;
+                }
+
                 var mid = Str(device, "mid");
                 var tid = Str(device, "tid");
                 // An entry missing mid or tid is skipped on its own, and the other entries still
