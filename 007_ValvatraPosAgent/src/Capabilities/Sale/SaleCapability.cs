@@ -218,7 +218,7 @@ public sealed class SaleCapability : IPosCapabilityModule
             // The sale is already persisted before the receipt is emitted.
             receiptPrinted = await _receipts.EmitAsync(
                 request.ClientReference, request.ReceiptSnapshot,
-                assigned.DocumentNumber, ToStore(assigned.AccessKey), capturedAtUtc, cancellationToken);
+                sale.DocumentNumber, sale.AccessKey, sale.CreatedAtUtc, cancellationToken);
         }
 
         TriggerDrain();
