@@ -139,6 +139,12 @@ public sealed class PaymentTerminalTests(PaymentTerminalFixture fixture) : IClas
             var job = await ChargeAsync(10.05m, mid);
             Assert.Equal("Failed", job.GetProperty("state").GetString());
             Assert.Equal("payment-terminal.declined", job.GetProperty("error").GetProperty("code").GetString());
+
+            // A declined charge cannot be taken by a sale, and refusing it leaves it unmarked for compensation.
+            var jobId = job.GetProperty("jobId").GetString();
+            var refused = (await Post("markConsuming", new { jobId, clientReference = "sale-" + mid })).Body;
+            Assert.Equal("payment-terminal.charge_not_markable", refused.GetProperty("code").GetString());
+            Assert.Equal(JsonValueKind.Null, (await Agent.GetJsonAsync($"/v1/payment-terminal/jobStatus?jobId={jobId}")).GetProperty("consumeState").ValueKind);
         }
     }
 

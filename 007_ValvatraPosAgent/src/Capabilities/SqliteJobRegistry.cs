@@ -254,9 +254,10 @@ public sealed class SqliteJobRegistry : IJobRegistry
                 command.CommandText = """
                     UPDATE CapabilityJobs
                     SET ConsumeState = $consuming, ClientReference = $cr, UpdatedAtUtc = $now
-                    WHERE JobId = $jobId AND (ConsumeState IS NULL OR ConsumeState = $consuming);
+                    WHERE JobId = $jobId AND State = $succeeded AND (ConsumeState IS NULL OR ConsumeState = $consuming);
                     """;
                 command.Parameters.AddWithValue("$consuming", "CONSUMING");
+                command.Parameters.AddWithValue("$succeeded", JobState.Succeeded.ToString());
                 command.Parameters.AddWithValue("$cr", clientReference);
                 command.Parameters.AddWithValue("$now", Now());
                 command.Parameters.AddWithValue("$jobId", jobId);
