@@ -16,17 +16,17 @@ public sealed class AgentResumeSignal(ILogger<AgentResumeSignal> logger) : IAgen
 
     public async Task<bool> WaitAsync(TimeSpan delay, CancellationToken stoppingToken)
     {
-        CancellationTokenSource current;
+        CancellationToken current;
         using (_gate.EnterScope())
         {
-            // Only the reference is read under the lock, so Signal never waits behind a sleeping
+            // Only the token is read under the lock, so Signal never waits behind a sleeping
             // loop.
-            current = _current;
+            current = _current.Token;
         }
 
         // Either a Signal or a shutdown ends the delay; disposing the linked source each pass
         // releases its registrations on both tokens.
-        using var linked = CancellationTokenSource.CreateLinkedTokenSource(current.Token, stoppingToken);
+        using var linked = CancellationTokenSource.CreateLinkedTokenSource(current, stoppingToken);
         try
         {
             await Task.Delay(delay, linked.Token);
