@@ -112,9 +112,13 @@ namespace GardeLix
             {
                 // The stream and client are closed after every exchange, so each send needs
                 // Conectar or ConfigurarPuerto first.
-                NwStream.Flush();
-                NwStream.Close();
-                ClienteLan.Close();
+                if (NwStream != null)
+                {
+                    NwStream.Flush();
+                    NwStream.Close();
+                }
+                if (ClienteLan != null)
+                    ClienteLan.Close();
             }
         }
 
