@@ -103,12 +103,17 @@ namespace GardeLix
             {
                 // Framing is fixed at no parity, one stop bit and no handshake. ReadTimeout limits
                 // ReadLine and ReadByte to 1500 ms, while the write timeout keeps its default.
+                SerialPort anterior = PuertoSerial;
                 PuertoSerial = new SerialPort(nombrePuerto, baudRate, System.IO.Ports.Parity.None, dataBits, StopBits.One)
                 {
                     Handshake = System.IO.Ports.Handshake.None,
                     ReadTimeout = 1500,
                     PortName = nombrePuerto,
                 };
+                if (anterior != null)
+                {
+                    anterior.Dispose();
+                }
                 Log.AgregarEvento(new Evento(ETipoEvento.Informativo, "INFO: Puerto configurado satisfactoriamente: " + nombrePuerto, DateTime.Now, string.Empty));
             }
             catch (Exception exc)
@@ -148,7 +153,7 @@ namespace GardeLix
                         Log.EscribirPuerto(Puerto);
                     }
 
-                    if (i == 3)
+                    if (i == 3 && !EstadoConexion)
                     {
                         Log.AgregarEvento(new Evento(ETipoEvento.Error, "ERROR: No se ha logrado conectar al POS, favor consulte con su dpto. de sistemas...", DateTime.Now, Usuario));
                         return false;
