@@ -222,7 +222,7 @@ namespace GardeLix
                     // current two-digit year appended, so "0315" becomes "1503" followed by the
                     // year. Any other length up to 6 is stored unchanged.
                     if (value.Trim().Length == 4)
-                        _Fecha = value[2].ToString() + value[3].ToString() + value[0].ToString() + value[1].ToString() + DateTime.Now.ToString("yy");
+                        _Fecha = value.Trim()[2].ToString() + value.Trim()[3].ToString() + value.Trim()[0].ToString() + value.Trim()[1].ToString() + DateTime.Now.ToString("yy");
                     else
                         _Fecha = value;
                 }
