@@ -461,7 +461,7 @@ namespace GardeLix
             {
                 sb.Append(DatosCampos[i].ID);
                 sb.Append(ConvertLengthToString(DatosCampos[i].LengData));
-                sb.Append(DatosCampos[i].Data);
+                sb.Append(DatosCampos[i].Data != null && DatosCampos[i].Data.Length > DatosCampos[i].LengData ? DatosCampos[i].Data.Substring(0, DatosCampos[i].LengData) : DatosCampos[i].Data);
                 if (i != DatosCampos.Length - 1)
                     sb.Append((char)28);
             }
