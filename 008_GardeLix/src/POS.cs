@@ -237,6 +237,7 @@ namespace GardeLix
                 if (ConectarPuerto())
                 {
                     Log.AgregarEvento(new Evento(ETipoEvento.Informativo, "INFO: Iniciando transacción de pago...", DateTime.Now, Usuario));
+                    Recepcion = null;
                     EsperarInicioTrans();
                     Log.AgregarEvento(new Evento(ETipoEvento.Informativo, "INFO: Finalizando transacción de pago...", DateTime.Now, Usuario));
                     TransaccionEnCurso = false;
@@ -252,9 +253,8 @@ namespace GardeLix
             }
             Log.AgregarEvento(new Evento(ETipoEvento.Error, "ERROR: Ya existe una transacción en curso... Por favor espere....", DateTime.Now, Usuario));
             Frm._ProcesoFinalizado = true;
-            TransaccionEnCurso = false;
-            // This throw exits through the catch in ProcesarPago, which disconnects the port and
-            // resets the flags before rethrowing.
+            // This throw exits through the catch in ProcesarPago, which leaves the port and the
+            // flags of the running operation as they are before rethrowing.
             throw new CajaPosException("Ya existe una transacción en curso... Por favor espere....");
         }
 
@@ -279,6 +279,7 @@ namespace GardeLix
                     // final frame parses.
                     ConectarPuerto();
                     Log.AgregarEvento(new Evento(ETipoEvento.Informativo, "INFO: Iniciando transacción de anulación...", DateTime.Now, Usuario));
+                    Recepcion = null;
                     EsperarInicioTrans();
                     Log.AgregarEvento(new Evento(ETipoEvento.Informativo, "INFO: Finalizando transacción de anulación...", DateTime.Now, Usuario));
                     return Recepcion;
@@ -396,6 +397,7 @@ namespace GardeLix
                             + (String.IsNullOrEmpty(retornoCampos) ? recepcion.TextoResultado : retornoCampos)
                     , DateTime.Now, ""));
             }
+            TransaccionEnCurso = false;
             return Recepcion;
         }
 
@@ -523,8 +525,8 @@ namespace GardeLix
                     {
                         Conx.EnviarDatos("\x15");
                         // NAKs are counted up to 6 before giving up, even though the log message
-                        // says 3. A valid or invalid message already sets salir, so this loop does
-                        // not retry by itself.
+                        // says 3. After an invalid message the loop keeps waiting for the resend
+                        // unless the transaction was cancelled.
                         if (RetryInicioTran >= 6)
                         {
                             TransaccionEnCurso = false;
@@ -537,6 +539,7 @@ namespace GardeLix
                         else
                         {
                             RetryInicioTran++;
+                            salir = CancelarTransaccion;
                         }
                     }
                 }
@@ -776,6 +779,7 @@ namespace GardeLix
         #region Metodos Privados
         private DatosRecepcion ProcesarPago(Boolean MostrarPopUp)
         {
+            Boolean enCursoPrevio = TransaccionEnCurso;
             try
             {
                 switch (TipoComunicacion) {
@@ -789,6 +793,8 @@ namespace GardeLix
             }
             catch (Exception)
             {
+                // The link and the flag belong to the operation already running.
+                if (enCursoPrevio) throw;
                 //Vuelve a resetear la conexión
                 if (IsConnected()) Conx.Desconectar();
                 Frm._ProcesoFinalizado = true;
@@ -800,6 +806,7 @@ namespace GardeLix
 
         private DatosRecepcion AnularPago(Boolean MostrarPopUp)
         {
+            Boolean enCursoPrevio = TransaccionEnCurso;
             try
             {
                 switch (TipoComunicacion)
@@ -814,6 +821,8 @@ namespace GardeLix
             }
             catch (Exception)
             {
+                // The link and the flag belong to the operation already running.
+                if (enCursoPrevio) throw;
                 //Vuelve a resetear la conexión
                 if (IsConnected()) Conx.Desconectar();
                 Frm._ProcesoFinalizado = true;
@@ -837,7 +846,7 @@ namespace GardeLix
                 return;
 
             // Field 57 layouts: "021" + a 19-character interest block + "008" + advertising text,
-            // or just the 19-character interest block. Text shorter than 25 characters after a
+            // or just the 19-character interest block. Text shorter than 22 characters after a
             // "021" prefix throws on Substring.
             var p57 = recepRef.P57.Trim();
             var textoInteres = String.Empty;
@@ -845,7 +854,7 @@ namespace GardeLix
             {
                 //proceso nuevo: combo de pagos.
                 textoInteres = p57.Substring(3, 19);
-                if (p57.Substring(22, 3) == "008") //tiene publicidad
+                if (p57.Length >= 25 && p57.Substring(22, 3) == "008") //tiene publicidad
                 {
                     recepRef.Publicidad = p57.Substring(25);
                 }
