@@ -106,8 +106,7 @@ public sealed class BenefitResolutionCapability : IPosCapabilityModule
             }).ToList()
         };
 
-        var response = await _engine.SimulateAsync(identity.CompanyId, simulateRequest, cancellationToken);
-        return response;
+        return await _engine.SimulateAsync(identity.CompanyId, simulateRequest, cancellationToken);
     }
 
     private Task<object> StatusAsync(CapabilityContext context, CancellationToken cancellationToken)

@@ -127,14 +127,12 @@ public sealed class SalesCatalogClient : ISalesCatalogClient
 
     public async Task<string> GetPromotionsRawAsync(CancellationToken cancellationToken = default)
     {
-        var raw = await GetValidatedRawAsync("promotions", "promotions", cancellationToken);
-        return raw;
+        return await GetValidatedRawAsync("promotions", "promotions", cancellationToken);
     }
 
     public async Task<string> GetCardBinsRawAsync(CancellationToken cancellationToken = default)
     {
-        var raw = await GetValidatedRawAsync("card-bins", "cardBins", cancellationToken);
-        return raw;
+        return await GetValidatedRawAsync("card-bins", "cardBins", cancellationToken);
     }
 
     // GET a sales-api validando el CONTRATO de la respuesta ANTES de devolver el body: el

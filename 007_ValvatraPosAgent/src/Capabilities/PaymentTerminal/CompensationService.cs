@@ -113,8 +113,7 @@ public sealed class CompensationService : ICompensationService
             // and must be reconciled with the acquirer.
             var closedMessage = "El lote del terminal ya se cerró: este cobro no puede anularse y debe conciliarse "
                 + "contra el adquirente.";
-            var closedResult = new CompensationResult("batch_closed", null, closedMessage);
-            return closedResult;
+            return new CompensationResult("batch_closed", null, closedMessage);
         }
         // The job is keyed by the charge's job id, so every call for one charge meets the same
         // compensation job, and its state below decides whether to replay, report, retry or run. A
@@ -162,8 +161,7 @@ public sealed class CompensationService : ICompensationService
             }
             case JobState.Running:
             {
-                var inProgress = new CompensationResult("in_progress", null, "Compensación en curso por otro proceso.");
-                return inProgress;
+                return new CompensationResult("in_progress", null, "Compensación en curso por otro proceso.");
             }
             case JobState.Failed:
             {
@@ -176,9 +174,7 @@ public sealed class CompensationService : ICompensationService
                     await _jobs.MarkCompensatedAsync(chargeJob.JobId, "ORPHAN_NEEDS_VOID", cancellationToken);
                     _logger.LogWarning("Compensación previa del cobro {JobId} quedó en Failed; se marca para revisión " +
                         "manual (no se re-ejecuta).", chargeJob.JobId);
-                    var needsManualMessage = "Una compensación previa falló; requiere revisión manual.";
-                    var needsManualResult = new CompensationResult("needs_manual_void", null, needsManualMessage);
-                    return needsManualResult;
+                    return new CompensationResult("needs_manual_void", null, "Una compensación previa falló; requiere revisión manual.");
                 }
 
                 // Attended retry: reuse the failed job, re-Pending it and let the dialogue execute.
@@ -194,8 +190,7 @@ public sealed class CompensationService : ICompensationService
         var claimed = await _jobs.TryClaimRunningAsync(compJob.JobId, cancellationToken);
         if (!claimed)
         {
-            var inProgress = new CompensationResult("in_progress", null, "Compensación en curso por otro proceso.");
-            return inProgress;
+            return new CompensationResult("in_progress", null, "Compensación en curso por otro proceso.");
         }
 
         // A fortuitous cancellation must not compensate a charge whose state was settled in
@@ -208,9 +203,8 @@ public sealed class CompensationService : ICompensationService
             if (current is null || current.ConsumeState != null)
             {
                 await _jobs.UpdateAsync(compJob.JobId, JobState.Pending, null, null, cancellationToken);
-                var staleResult = new CompensationResult("skipped", null,
+                return new CompensationResult("skipped", null,
                     "El cobro dejó de ser huérfano antes de compensar.");
-                return staleResult;
             }
         }
 

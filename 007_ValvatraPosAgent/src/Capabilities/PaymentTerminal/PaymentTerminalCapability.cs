@@ -516,8 +516,7 @@ public sealed class PaymentTerminalCapability : IPosCapabilityModule
             : CompensationIntent.Void;
 
         // Corre hasta cerrar contra el banco aunque el cliente se desconecte.
-        var result = await _compensation.CompensateAsync(job, intent, body.Simulate, TerminalIgnoringClientCancellation);
-        return result;
+        return await _compensation.CompensateAsync(job, intent, body.Simulate, TerminalIgnoringClientCancellation);
     }
 
     /// <summary>Anula una Nota de Crédito. DEBE llevar el MISMO mid/tid del cobro original.
@@ -536,8 +535,7 @@ public sealed class PaymentTerminalCapability : IPosCapabilityModule
                 "Faltan datos para la anulación de la Nota de Crédito (voidClientReference/referenceNumber/authorizationCode/mid/tid).");
         }
 
-        var result = await _creditNoteVoid.VoidAsync(request, TerminalIgnoringClientCancellation);
-        return result;
+        return await _creditNoteVoid.VoidAsync(request, TerminalIgnoringClientCancellation);
     }
 
     private async Task<object?> JobStatusAsync(CapabilityContext context, CancellationToken cancellationToken)

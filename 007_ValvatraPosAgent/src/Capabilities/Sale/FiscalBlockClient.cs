@@ -63,8 +63,7 @@ public sealed class FiscalBlockClient : IFiscalBlockClient
             using var response = await http.SendAsync(request, cancellationToken);
             if (!response.IsSuccessStatusCode) return null;
 
-            var result = await response.Content.ReadFromJsonAsync<FiscalBlockResponse>(JsonOptions, cancellationToken);
-            return result;
+            return await response.Content.ReadFromJsonAsync<FiscalBlockResponse>(JsonOptions, cancellationToken);
         }
         catch
         {

@@ -237,12 +237,11 @@ public sealed class PriroNorBridgeCardPaymentTerminal : ICardPaymentTerminal, IA
         {
           // A result the host returned despite an uncertain status keeps its card data, but its
           // approval is never trusted: the outcome is forced to Timeout or Uncertain.
-          var uncertain = Map(result, code) with
+          return Map(result, code) with
           {
             Outcome = outcome.TimedOut ? CardOutcome.Timeout : CardOutcome.Uncertain,
             ResponseMessage = UncertainMessage(kind, code, outcome.Detail)
           };
-          return uncertain;
         }
 
         return new ChargeResult(outcome.TimedOut ? CardOutcome.Timeout : CardOutcome.Uncertain, code, code,
