@@ -25,24 +25,21 @@ public static class OfflineSyncStateEvents
     public const string EventName = "state-changed";
 
     public static CapabilityEvent CredentialChanged(DeviceCredentialAuthState state) =>
-        new("offline-sync", EventName, new { reason = "credential", credential = Valvatra.Pos.Agent.Endpoints.IdentityEndpoint.MapCredentialAuthState(state) });
+        new("offline-sync", EventName, new { reason = Reasons.Credential, credential = Valvatra.Pos.Agent.Endpoints.IdentityEndpoint.MapCredentialAuthState(state) });
 
     public static CapabilityEvent CatalogChanged(IReadOnlyCollection<string> collections) =>
-        new("offline-sync", EventName, new { reason = "catalog", collections });
+        new("offline-sync", EventName, new { reason = Reasons.Catalog, collections });
 
     public static CapabilityEvent ScopeChanged() =>
-        new("offline-sync", EventName, new { reason = "scope" });
+        new("offline-sync", EventName, new { reason = Reasons.Scope });
 
     public static CapabilityEvent FiscalLeaseChanged() =>
-        new("offline-sync", EventName, new { reason = "fiscal-lease" });
+        new("offline-sync", EventName, new { reason = Reasons.FiscalLease });
 
     public static CapabilityEvent SessionChanged() =>
-        new("offline-sync", EventName, new { reason = "session" });
+        new("offline-sync", EventName, new { reason = Reasons.Session });
 
-    /// <summary>
-    /// These literals repeat the reasons written by the factories above and must be changed
-    /// together with them.
-    /// </summary>
+    /// <summary>The reasons written by the factories above.</summary>
     public static class Reasons
     {
         public const string Credential = "credential";

@@ -60,7 +60,7 @@ public sealed class PriroNorBridgeCardPaymentTerminal : ICardPaymentTerminal, IA
   /// <summary>The real host last failed because the official component is missing or
   /// modified.</summary>
   private bool RealComponentRejected =>
-    string.Equals(_real?.LastFailure, "El componente oficial de Prironor 1.7.1 no está instalado o fue modificado. Reinstale el agente.", StringComparison.Ordinal);
+    string.Equals(_real?.LastFailure, BridgeHost.ComponentRejectedMessage, StringComparison.Ordinal);
 
   public string? UnavailableReason => _realUnavailableReason ?? _real?.LastFailure;
   public bool AllowsUnattendedBatchClose => false;
@@ -209,7 +209,7 @@ public sealed class PriroNorBridgeCardPaymentTerminal : ICardPaymentTerminal, IA
         await RecordResponseAsync(frameId, Received(outcome), NotSentCode, null);
         _logger.LogWarning("[PRIRONOR-BRIDGE] operación no enviada al PinPad: {Detail}", outcome.Detail);
         // The reinstall text is shown as it is, whatever the kind of operation.
-        if (string.Equals(outcome.Detail, "El componente oficial de Prironor 1.7.1 no está instalado o fue modificado. Reinstale el agente.",
+        if (string.Equals(outcome.Detail, BridgeHost.ComponentRejectedMessage,
               StringComparison.Ordinal))
           return NotSent(kind, outcome.Detail) with { ResponseMessage = outcome.Detail };
         return NotSent(kind, outcome.Detail);

@@ -69,7 +69,7 @@ public sealed class PriroNorBridgeLocator(
         if (!File.Exists(executable))
         {
             logger.LogWarning("[PRIRONOR-BRIDGE] No se encontró el satélite en {Directory}.", directory);
-            return (null, "El componente oficial de Prironor 1.7.1 no está instalado o fue modificado. Reinstale el agente.");
+            return (null, BridgeHost.ComponentRejectedMessage);
         }
         var component = string.IsNullOrWhiteSpace(options.ComponentPath)
             ? Path.Combine(directory, "GardeLix.dll")
@@ -79,7 +79,7 @@ public sealed class PriroNorBridgeLocator(
         if (requireComponent && !Matches(component, expected))
         {
             logger.LogWarning("[PRIRONOR-BRIDGE] La librería oficial falta o su huella no coincide con la publicada ({Path}).", component);
-            return (null, "El componente oficial de Prironor 1.7.1 no está instalado o fue modificado. Reinstale el agente.");
+            return (null, BridgeHost.ComponentRejectedMessage);
         }
         var runtime = RuntimeDirectory(version);
         return (new BridgeInstallation(
@@ -221,7 +221,7 @@ public sealed class PriroNorBridgeLocator(
         // what was verified; any change between copy and launch is outside this check.
         if (installation.RequiresComponent && !Matches(installation.ComponentPath, installation.ExpectedSha256))
         {
-            return "El componente oficial de Prironor 1.7.1 no está instalado o fue modificado. Reinstale el agente.";
+            return BridgeHost.ComponentRejectedMessage;
         }
         return null;
     }
