@@ -67,7 +67,7 @@ public class BenefitResolutionEngine
     }
 
     /// <summary>
-    /// Per-método simulation (issue: show a precalculated promo discount under each payment symbol).
+    /// Per-método simulation: shows a precalculated promo discount under each payment symbol.
     /// Base run with method-agnostic promotions only; then, per candidate method, a re-run adding that
     /// method's conditioned promotions. A method's effective discount = base discount + the delta that
     /// the conditioned promotions add, so mutually-exclusive optimization can't hide a conditioned

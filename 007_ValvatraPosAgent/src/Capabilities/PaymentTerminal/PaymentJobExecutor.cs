@@ -343,7 +343,7 @@ public sealed class PaymentJobExecutor : BackgroundService, IPaymentJobExecutor
                     return;
                 }
 
-                // Fortuitous: sin retorno al operador en Etapa 1 (no existe el tipo compensation);
+                // Fortuitous: sin retorno al operador (no existe el tipo compensation);
                 // lo visible es el evento declined (espejo ORPHAN_NEEDS_VOID de POS-SAD-005 §5.8).
                 var outcome = await _compensation
                     .CompensateAsync(job, CompensationIntent.Fortuitous, simulate, CancellationToken.None);
