@@ -94,9 +94,14 @@ namespace GardeLix
                 Log.AgregarEvento(new Evento(ETipoEvento.Informativo,"Env: Escribiendo datos TCP...",DateTime.Now,""));
                 NwStream.Write(toSendBytes, 0, toSendBytes.Length);
                 var toRecvBytes = new Byte[ClienteLan.ReceiveBufferSize];
-                // Only one Read is made; TramaRespuesta holds what that call returned, at most
-                // ReceiveBufferSize bytes.
+                // The reply may come in several segments: reading goes on until STX, the BCD length,
+                // the data, ETX and LRC are in, the POS closes, or ReceiveBufferSize bytes are held.
                 var bytesRcvd = NwStream.Read(toRecvBytes, 0, ClienteLan.ReceiveBufferSize);
+                int leidos;
+                while (bytesRcvd > 0 && bytesRcvd < toRecvBytes.Length
+                    && (bytesRcvd < 3 || bytesRcvd < CDataTrans.GetLengthData((char)toRecvBytes[1], (char)toRecvBytes[2]) + 5)
+                    && (leidos = NwStream.Read(toRecvBytes, bytesRcvd, toRecvBytes.Length - bytesRcvd)) > 0)
+                    bytesRcvd += leidos;
                 Log.AgregarEvento(new Evento(ETipoEvento.Informativo,"Env: Bytes leídos TCP...",DateTime.Now,""));
 
                 TramaRespuesta = Encoding.ASCII.GetString(toRecvBytes, 0, bytesRcvd);

@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using System.Text.Json;
 using Xunit;
 
@@ -31,6 +33,37 @@ public class BridgeProcessTests(BridgeFixture fx) : IClassFixture<BridgeFixture>
         Assert.Equal("112", S(answer, "total"));
         Assert.Contains("\u001C43\u0000\u000510000", S(answer, "sentFrame"));
         Assert.StartsWith("\u0002", S(answer, "receivedFrame"));
+    }
+
+    [Fact]
+    public void Charge_ReplyInTwoSegments_IsReadWhole()
+    {
+        // A relay before the stand-in sends each reply in two writes, 300 ms apart.
+        var relay = new TcpListener(IPAddress.Loopback, 0);
+        relay.Start();
+        _ = Task.Run(async () =>
+        {
+            while (true)
+            {
+                var (client, pinPad) = (await relay.AcceptTcpClientAsync(), new TcpClient("127.0.0.1", fx.PinPadPort));
+                _ = client.GetStream().CopyToAsync(pinPad.GetStream());
+                _ = Task.Run(async () =>
+                {
+                    var buffer = new byte[8192];
+                    for (int n; (n = await pinPad.GetStream().ReadAsync(buffer)) > 0;)
+                    {
+                        await client.GetStream().WriteAsync(buffer.AsMemory(0, Math.Min(n, 10)));
+                        await Task.Delay(300);
+                        await client.GetStream().WriteAsync(buffer.AsMemory(Math.Min(n, 10), n - Math.Min(n, 10)));
+                    }
+                    client.Close();
+                });
+            }
+        });
+        using var bridge = fx.Real(((IPEndPoint)relay.LocalEndpoint).Port);
+        var answer = bridge.Call("charge", Bridge.Amount(100m, 0m, 12m, 112m));
+        relay.Stop();
+        Assert.Equal(("00", "True"), (S(answer, "resultCode"), S(answer, "approved")));
     }
 
     [Fact]
