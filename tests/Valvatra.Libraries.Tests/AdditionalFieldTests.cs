@@ -40,14 +40,14 @@ public sealed class AdditionalFieldTests
         };
         const string payload = """
             {"Headers":{"BillingInformation":{"BillingEmail":"a@b.ec"},"IssueDate":"2026-03-05T10:30:00","Total":12.5},
-             "Details":[{"ProductCode":"P1","Lot":"L-1"},{"ProductCode":"P2"}]}
+             "Details":[{"ProductCode":"P1","Lot":"L-1"},{"ProductCode":"P2"},{"ProductCode":"P1","Lot":"L-3"}]}
             """;
 
         var selected = AdditionalFieldSelection.Select(definitions, "01", AdditionalFieldSelection.MapConfigFormat("rpx"));
-        var info = AdditionalFieldResolver.Resolve(selected, "rpx", payload, AdditionalFieldResolver.NumberLines(["P2", "P1"]),
+        var info = AdditionalFieldResolver.Resolve(selected, "rpx", payload, AdditionalFieldResolver.NumberLines(["P2", "P1", "P1"]),
             new Dictionary<string, ProductFieldValues> { ["P1"] = new("P1", "", "", 0.92m, "", "") }, Evaluators);
 
-        Assert.Equal("Canal=Tienda | Email=a@b.ec | Fecha=2026-03-05T10:30:00 | Total=12.5 || 2: Lote=L-1, Peso=0.92", Show(info));
+        Assert.Equal("Canal=Tienda | Email=a@b.ec | Fecha=2026-03-05T10:30:00 | Total=12.5 || 2: Lote=L-1, Peso=0.92 | 3: Lote=L-3, Peso=0.92", Show(info));
         Assert.Equal(["Lote", "Peso"], info.LineFieldNames);
     }
 

@@ -35,7 +35,7 @@ public sealed class JsonPayloadFieldEvaluator : IPayloadFieldEvaluator
             using var reader = new JsonTextReader(new StringReader(sourcePayload)) { DateParseHandling = DateParseHandling.None };
             var root = JObject.Load(reader);
             // A HEADER field scopes at the payload root; a DETAIL field at its line object.
-            var scope = line == null ? root : FindLineNode(root, line.Sku);
+            var scope = line == null ? root : FindLineNode(root, line.Sku, line.Ordinal);
             if (scope == null)
             {
                 return null;
@@ -61,9 +61,10 @@ public sealed class JsonPayloadFieldEvaluator : IPayloadFieldEvaluator
 
     /// <summary>
     /// Locates the document line whose product code matches the SKU across the known
-    /// detail collections (ignoring case on both sides).
+    /// detail collections (ignoring case on both sides): the line at the 1-based ordinal when it
+    /// carries the SKU, else the first line that does.
     /// </summary>
-    private static JObject? FindLineNode(JObject root, string sku)
+    private static JObject? FindLineNode(JObject root, string sku, int ordinal)
     {
         foreach (var arrayName in DetailArrayNames)
         {
@@ -72,8 +73,13 @@ public sealed class JsonPayloadFieldEvaluator : IPayloadFieldEvaluator
                 continue;
             }
 
-            // Matches by SKU, not ordinal: every line sharing a SKU reads the first line object
-            // that carries it.
+            // Lines sharing a SKU each read their own line object by ordinal.
+            if (lines.OfType<JObject>().ElementAtOrDefault(ordinal - 1) is { } atOrdinal
+                && SkuFieldNames.Any(f => string.Equals(GetPropertyCaseInsensitive(atOrdinal, f)?.ToString(), sku, StringComparison.OrdinalIgnoreCase)))
+            {
+                return atOrdinal;
+            }
+
             foreach (var line in lines.OfType<JObject>())
             {
                 // Property names are tried in SkuFieldNames order, and the first that equals the
