@@ -104,7 +104,9 @@ namespace GardeLix
                     bytesRcvd += leidos;
                 Log.AgregarEvento(new Evento(ETipoEvento.Informativo,"Env: Bytes leídos TCP...",DateTime.Now,""));
 
-                TramaRespuesta = Encoding.ASCII.GetString(toRecvBytes, 0, bytesRcvd);
+                // Each byte keeps its value (ISO-8859-1), as CheckMessageHeader and the serial path
+                // expect: a BCD length byte of 0x80 or above would turn into '?' under ASCII.
+                TramaRespuesta = Encoding.GetEncoding("ISO-8859-1").GetString(toRecvBytes, 0, bytesRcvd);
                 Log.AgregarEvento(new Evento(ETipoEvento.Informativo,"Env: Transformando respuesta...",DateTime.Now, ""));
             }
             catch (Exception exc)

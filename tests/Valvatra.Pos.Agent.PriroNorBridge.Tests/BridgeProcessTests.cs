@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Text.Json;
 using Xunit;
 
@@ -64,6 +65,35 @@ public class BridgeProcessTests(BridgeFixture fx) : IClassFixture<BridgeFixture>
         var answer = bridge.Call("charge", Bridge.Amount(100m, 0m, 12m, 112m));
         relay.Stop();
         Assert.Equal(("00", "True"), (S(answer, "resultCode"), S(answer, "approved")));
+    }
+
+    [Fact]
+    public void Charge_ReplyOf185DataBytes_IsApproved()
+    {
+        // A PinPad that answers each request with one approval whose BCD length is 0x01 0x85.
+        var reply = Encoding.Latin1.GetBytes(GardeLixFrameTests.Response(("70", "PEREZ GARCIA/JUAN CARLOS"), ("71", "000123"),
+            ("73", "000045"), ("76", "4111111111111111"), ("77", "000002"), ("80", "1231"), ("82", "00"), ("83", "0040000000000011200"),
+            ("84", "CR"), ("85", "000000001200"), ("86", "0203"), ("88", "CREDITO")));
+        Assert.Equal((0x01, 0x85), (reply[1], reply[2]));
+        var pinPad = new TcpListener(IPAddress.Loopback, 0);
+        pinPad.Start();
+        _ = Task.Run(async () =>
+        {
+            while (true)
+            {
+                var stream = (await pinPad.AcceptTcpClientAsync()).GetStream();
+                _ = Task.Run(async () =>
+                {
+                    var buffer = new byte[8192];
+                    if (await stream.ReadAsync(buffer) > 0) await stream.WriteAsync(reply);
+                    while (await stream.ReadAsync(buffer) > 0) { }
+                });
+            }
+        });
+        using var bridge = fx.Real(((IPEndPoint)pinPad.LocalEndpoint).Port);
+        var answer = bridge.Call("charge", Bridge.Amount(100m, 0m, 12m, 112m));
+        pinPad.Stop();
+        Assert.Equal(("00", "000123"), (S(answer, "resultCode"), S(answer, "authorization")));
     }
 
     [Fact]

@@ -31,7 +31,7 @@ public class GardeLixFrameTests
         Assert.Throws<FormatException>(() => CDataTrans.GetLengthData('\u0000', '\u001A'));
     }
 
-    private static string Response(params (string Id, string Data)[] fields)
+    internal static string Response(params (string Id, string Data)[] fields)
     {
         var body = "6000000000" + "1" + "2" + "20" + "00" + "0" + "\u001C"
             + string.Join("\u001C", fields.Select(f => f.Id + Bcd(f.Data.Length) + f.Data));
