@@ -36,34 +36,42 @@ public class BridgeProcessTests(BridgeFixture fx) : IClassFixture<BridgeFixture>
         Assert.StartsWith("\u0002", S(answer, "receivedFrame"));
     }
 
-    [Fact]
-    public void Charge_ReplyInTwoSegments_IsReadWhole()
+    // A charge through the bridge pointed at a listener of the test's own; serve handles each connection.
+    private JsonElement ChargeThrough(Func<TcpClient, Task> serve)
     {
-        // A relay before the stand-in sends each reply in two writes, 300 ms apart.
-        var relay = new TcpListener(IPAddress.Loopback, 0);
-        relay.Start();
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
         _ = Task.Run(async () =>
         {
             while (true)
             {
-                var (client, pinPad) = (await relay.AcceptTcpClientAsync(), new TcpClient("127.0.0.1", fx.PinPadPort));
-                _ = client.GetStream().CopyToAsync(pinPad.GetStream());
-                _ = Task.Run(async () =>
-                {
-                    var buffer = new byte[8192];
-                    for (int n; (n = await pinPad.GetStream().ReadAsync(buffer)) > 0;)
-                    {
-                        await client.GetStream().WriteAsync(buffer.AsMemory(0, Math.Min(n, 10)));
-                        await Task.Delay(300);
-                        await client.GetStream().WriteAsync(buffer.AsMemory(Math.Min(n, 10), n - Math.Min(n, 10)));
-                    }
-                    client.Close();
-                });
+                var client = await listener.AcceptTcpClientAsync();
+                _ = Task.Run(() => serve(client));
             }
         });
-        using var bridge = fx.Real(((IPEndPoint)relay.LocalEndpoint).Port);
+        using var bridge = fx.Real(((IPEndPoint)listener.LocalEndpoint).Port);
         var answer = bridge.Call("charge", Bridge.Amount(100m, 0m, 12m, 112m));
-        relay.Stop();
+        listener.Stop();
+        return answer;
+    }
+
+    [Fact]
+    public void Charge_ReplyInTwoSegments_IsReadWhole()
+    {
+        // A relay before the stand-in sends each reply in two writes, 300 ms apart.
+        var answer = ChargeThrough(async client =>
+        {
+            var pinPad = new TcpClient("127.0.0.1", fx.PinPadPort);
+            _ = client.GetStream().CopyToAsync(pinPad.GetStream());
+            var buffer = new byte[8192];
+            for (int n; (n = await pinPad.GetStream().ReadAsync(buffer)) > 0;)
+            {
+                await client.GetStream().WriteAsync(buffer.AsMemory(0, Math.Min(n, 10)));
+                await Task.Delay(300);
+                await client.GetStream().WriteAsync(buffer.AsMemory(Math.Min(n, 10), n - Math.Min(n, 10)));
+            }
+            client.Close();
+        });
         Assert.Equal(("00", "True"), (S(answer, "resultCode"), S(answer, "approved")));
     }
 
@@ -75,24 +83,13 @@ public class BridgeProcessTests(BridgeFixture fx) : IClassFixture<BridgeFixture>
             ("73", "000045"), ("76", "4111111111111111"), ("77", "000002"), ("80", "1231"), ("82", "00"), ("83", "0040000000000011200"),
             ("84", "CR"), ("85", "000000001200"), ("86", "0203"), ("88", "CREDITO")));
         Assert.Equal((0x01, 0x85), (reply[1], reply[2]));
-        var pinPad = new TcpListener(IPAddress.Loopback, 0);
-        pinPad.Start();
-        _ = Task.Run(async () =>
+        var answer = ChargeThrough(async client =>
         {
-            while (true)
-            {
-                var stream = (await pinPad.AcceptTcpClientAsync()).GetStream();
-                _ = Task.Run(async () =>
-                {
-                    var buffer = new byte[8192];
-                    if (await stream.ReadAsync(buffer) > 0) await stream.WriteAsync(reply);
-                    while (await stream.ReadAsync(buffer) > 0) { }
-                });
-            }
+            var stream = client.GetStream();
+            var buffer = new byte[8192];
+            if (await stream.ReadAsync(buffer) > 0) await stream.WriteAsync(reply);
+            while (await stream.ReadAsync(buffer) > 0) { }
         });
-        using var bridge = fx.Real(((IPEndPoint)pinPad.LocalEndpoint).Port);
-        var answer = bridge.Call("charge", Bridge.Amount(100m, 0m, 12m, 112m));
-        pinPad.Stop();
         Assert.Equal(("00", "000123"), (S(answer, "resultCode"), S(answer, "authorization")));
     }
 
